@@ -47,10 +47,11 @@ internal sealed partial class Shelf : Window
         {
             await Task.Delay(50);
         }
-        // Stops the automatic timer so later batches run only through the explicit RunMuseFixture
+        // Stops the automatic timer so later batches run only through the explicit ExpectBatch
         // calls below.
         museTimer.Stop();
         using HttpClient fixture = new() { BaseAddress = new Uri(fixtureEndpoint) };
+        MuseFixture muse = new(this, fixture, config, dir);
         using (HttpResponseMessage response = await fixture.GetAsync("fixture/stale-trash"))
         {
             // The fixture reports 404 for the stale trash request only if that request was never
@@ -60,45 +61,45 @@ internal sealed partial class Shelf : Window
         // A second receive right after startup must find nothing, so a batch seen earlier is not
         // delivered again.
         if (await ReceiveOne(config) != "empty") throw new Exception("old batch was not ignored");
-        await RunMuseFixture(fixture, config, "empty-convert", "convert_checked", "no_checked");
-        await RunMuseFixture(fixture, config, "empty-trash", "trash_checked", "no_checked");
+        await muse.ExpectBatch("empty-convert", "convert_checked", "no_checked");
+        await muse.ExpectBatch("empty-trash", "trash_checked", "no_checked");
         // The favorite is added before marking, and it must survive both the convert and trash
         // passes below.
         favorites.Add(Path.Combine(dir, "favorite.png"));
-        await MarkFixture(dir, "convert.png");
-        await MarkFixture(dir, "broken.png");
-        await MarkFixture(dir, "trashweb.webp");
-        await RunMuseFixture(fixture, config, "convert", "convert_checked", "partial");
+        await muse.Mark("convert.png");
+        await muse.Mark("broken.png");
+        await muse.Mark("trashweb.webp");
+        await muse.ExpectBatch("convert", "convert_checked", "partial");
         // After a partial convert, each marked source keeps its PNG. Only convert.png gains
         // exactly one WebP, while the favorite and unmarked files get none.
-        if (!FixtureExists(dir, "convert.png") || !FixtureExists(dir, "convert.webp")
-            || !FixtureExists(dir, "broken.png") || !FixtureExists(dir, "trashweb.webp")
-            || FixtureExists(dir, "favorite.webp") || FixtureExists(dir, "untouched.webp")
+        if (!muse.Exists("convert.png") || !muse.Exists("convert.webp")
+            || !muse.Exists("broken.png") || !muse.Exists("trashweb.webp")
+            || muse.Exists("favorite.webp") || muse.Exists("untouched.webp")
             || Directory.EnumerateFiles(dir, "convert*.webp").Count() != 1)
             throw new Exception("conversion scope");
         // Asking again after the convert must not replay the same batch ID.
         if (await ReceiveOne(config) != "empty") throw new Exception("processed ID replayed");
-        await RunMuseFixture(fixture, config, "trash", "trash_checked", "done");
+        await muse.ExpectBatch("trash", "trash_checked", "done");
         // Trash removes only the marked broken.png and trashweb.webp, and leaves converted,
         // favorite and unmarked files.
-        if (FixtureExists(dir, "broken.png") || FixtureExists(dir, "trashweb.webp")
-            || !FixtureExists(dir, "convert.png") || !FixtureExists(dir, "convert.webp")
-            || !FixtureExists(dir, "favorite.png") || !FixtureExists(dir, "untouched.png"))
+        if (muse.Exists("broken.png") || muse.Exists("trashweb.webp")
+            || !muse.Exists("convert.png") || !muse.Exists("convert.webp")
+            || !muse.Exists("favorite.png") || !muse.Exists("untouched.png"))
             throw new Exception("trash scope");
-        await RunMuseFixture(fixture, config, "empty-after", "trash_checked", "no_checked");
+        await muse.ExpectBatch("empty-after", "trash_checked", "no_checked");
         // Each empty-* step sends an action with nothing checked and expects the no_checked result
         // without any file changes.
-        await RunMuseFixture(fixture, config, "empty-convert-recycle", "convert_checked_recycle", "no_checked");
-        await MarkFixture(dir, "finish.png");
-        await MarkFixture(dir, "invalid.png");
-        await RunMuseFixture(fixture, config, "convert-recycle", "convert_checked_recycle", "partial");
+        await muse.ExpectBatch("empty-convert-recycle", "convert_checked_recycle", "no_checked");
+        await muse.Mark("finish.png");
+        await muse.Mark("invalid.png");
+        await muse.ExpectBatch("convert-recycle", "convert_checked_recycle", "partial");
         // Convert-and-recycle recycles finish.png only after its WebP is saved. Because
         // finish.webp already exists, the new file becomes "finish (2).webp" and carries prompt
         // data. invalid.png fails conversion, so it stays and gets no WebP.
-        if (FixtureExists(dir, "finish.png") || !FixtureExists(dir, "finish (2).webp")
-            || !FixtureExists(dir, "finish.webp") || !FixtureExists(dir, "invalid.png")
-            || FixtureExists(dir, "invalid.webp") || !FixtureExists(dir, "favorite.png")
-            || !FixtureExists(dir, "untouched.png") || !FixtureExists(dir, "convert.png")
+        if (muse.Exists("finish.png") || !muse.Exists("finish (2).webp")
+            || !muse.Exists("finish.webp") || !muse.Exists("invalid.png")
+            || muse.Exists("invalid.webp") || !muse.Exists("favorite.png")
+            || !muse.Exists("untouched.png") || !muse.Exists("convert.png")
             || PromptCollection.Read(Path.Combine(dir, "finish (2).webp")) == null)
             throw new Exception("recycle after confirmed save scope");
         // A failed conversion keeps its mark so it can be retried, and a recycled source loses its
@@ -240,8 +241,9 @@ internal sealed partial class Shelf : Window
         if (!shelf.AllowDrop || !shelf.openImage.IsEnabled)
             throw new Exception("open or drop not available");
 
-        int calls = 0;
-        shelf.PresentImageForTest = _ => { calls++; };
+        // The probe counts each image presented and checks that it decoded to 7×5 and frozen.
+        PasteProbe probe = new() { shelf = shelf, png = png, jpeg = jpeg, image = image };
+        shelf.PresentImageForTest = probe.CheckDecoded;
         shelf.PickImageFileForTest = () => png;
         shelf.openImage.RaiseEvent(new RoutedEventArgs(ButtonBase.ClickEvent));
         // The click handler is async void, so the check runs the dispatcher in 20 ms frames until
@@ -253,21 +255,21 @@ internal sealed partial class Shelf : Window
             timer.Tick += (_, _) => { timer.Stop(); frame.Continue = false; };
             timer.Start(); Dispatcher.PushFrame(frame);
         }
-        if (calls != 1) throw new Exception("open button did not load PNG");
+        if (probe.calls != 1) throw new Exception("open button did not load PNG");
         // A null pick imitates Cancel and must not present anything, so calls stays at 1.
         shelf.PickImageFileForTest = () => null;
         shelf.openImage.RaiseEvent(new RoutedEventArgs(ButtonBase.ClickEvent));
-        if (calls != 1) throw new Exception("cancel opened an image");
+        if (probe.calls != 1) throw new Exception("cancel opened an image");
 
         // WebP and JPEG drops each present once, bringing calls to 3.
         if (!Opened(shelf.OpenDroppedImage(Files(webp)))
-            || !Opened(shelf.OpenDroppedImage(Files(jpeg))) || calls != 3)
+            || !Opened(shelf.OpenDroppedImage(Files(jpeg))) || probe.calls != 3)
             throw new Exception("drop did not load WebP and JPEG");
         // Two files, a non-image extension, and a file that is not really an image are all
         // refused, leaving calls at 3.
         if (Opened(shelf.OpenDroppedImage(Files(png, jpeg)))
             || Opened(shelf.OpenDroppedImage(Files(Path.Combine(outside, "file.txt"))))
-            || Opened(shelf.OpenDroppedImage(Files(invalid))) || calls != 3)
+            || Opened(shelf.OpenDroppedImage(Files(invalid))) || probe.calls != 3)
             throw new Exception("invalid drop loaded an editor");
         // Opening must never copy anything into the shelf folder.
         if (Directory.EnumerateFiles(shelfPath).Any()
@@ -292,29 +294,29 @@ internal sealed partial class Shelf : Window
         // The shelf is shown so it has a PresentationSource, which the synthetic key events below
         // need.
         shelf.Show();
-        shelf.PresentImageForTest = _ => { calls++; };
+        shelf.PresentImageForTest = probe.CheckDecoded;
 
-        // ClipboardData and PasteModifiers replace the real clipboard and keyboard state. A
-        // bitmap-only clipboard opens through the paste button (calls 4).
-        shelf.ClipboardData = () => new DataObject(DataFormats.Bitmap, image);
+        // ClipboardData and PasteModifiers replace the real clipboard and keyboard state. A PNG
+        // stream on the clipboard opens through the paste button (calls 4).
+        shelf.ClipboardData = probe.PngStreamData;
         shelf.pasteImage.RaiseEvent(new RoutedEventArgs(ButtonBase.ClickEvent));
-        if (calls != 4) throw new Exception("PNG-only clipboard did not open");
+        if (probe.calls != 4) throw new Exception("PNG-only clipboard did not open");
 
-        shelf.ClipboardData = () => new DataObject(DataFormats.Bitmap, image);
+        shelf.ClipboardData = probe.PngBytesData;
         shelf.PasteModifiers = () => ModifierKeys.Control;
         PresentationSource keyboardSource = PresentationSource.FromVisual(shelf)
             ?? throw new Exception("missing keyboard target");
         KeyEventArgs paste = PasteKeyArgs();
         shelf.RaiseEvent(paste);
-        // Ctrl+V with a bitmap must be marked handled and open the image (calls 5).
-        if (!paste.Handled || calls != 5) throw new Exception("Ctrl+V bitmap did not open");
+        // Ctrl+V with PNG bytes must be marked handled and open the image (calls 5).
+        if (!paste.Handled || probe.calls != 5) throw new Exception("Ctrl+V PNG did not open");
 
         shelf.ClipboardData = () => new DataObject(DataFormats.UnicodeText, "plain text");
         KeyEventArgs textPaste = PasteKeyArgs();
         shelf.RaiseEvent(textPaste);
         // Ctrl+V with plain text must stay unhandled, so normal text pasting into controls keeps
         // working.
-        if (textPaste.Handled || calls != 5) throw new Exception("Ctrl+V intercepted normal text");
+        if (textPaste.Handled || probe.calls != 5) throw new Exception("Ctrl+V intercepted normal text");
 
         // A file-drop clipboard opens asynchronously, so the dispatcher is run until the open
         // finishes (calls 6).
@@ -328,12 +330,12 @@ internal sealed partial class Shelf : Window
             timer.Tick += (_, _) => { timer.Stop(); frame.Continue = false; };
             timer.Start(); Dispatcher.PushFrame(frame);
         }
-        if (!filePaste.Handled || calls != 6) throw new Exception("Ctrl+V file copy did not open");
+        if (!filePaste.Handled || probe.calls != 6) throw new Exception("Ctrl+V file copy did not open");
         shelf.PresentImageForTest = null;
 
-        // With the hook cleared, pasting must launch the actual editor, which the close timer
-        // detects and closes.
-        shelf.ClipboardData = () => new DataObject(DataFormats.Bitmap, image);
+        // With the hook cleared, pasting a bitmap must launch the actual editor, which the close
+        // timer detects and closes.
+        shelf.ClipboardData = probe.BitmapData;
         close.Start(); shelf.pasteImage.RaiseEvent(new RoutedEventArgs(ButtonBase.ClickEvent)); close.Stop();
         if (!modalSeen) throw new Exception("clipboard did not launch actual editor");
 

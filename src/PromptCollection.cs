@@ -313,6 +313,32 @@ internal static class PromptCollection
             Images.Recycle(PromptInfo.Companion(image));
     }
 
+    /// <summary>旧JSONを台帳へまとめ、台帳と一致を確かめたものだけをごみ箱へ送る。</summary>
+    public static (int Migrated, int Kept) Migrate(IEnumerable<string> images, Action<string>? recycle)
+    {
+        // Each old JSON goes to recycle (null: the recycle bin) only when SaveForRecycle confirms
+        // the ledger holds it and the file still reads the same. Unreadable JSON, a different row,
+        // a same-named file that is no ledger, or an I/O or JSON error keep both files.
+        int migrated = 0, kept = 0;
+        foreach (var image in images)
+        {
+            var sidecar = PromptInfo.Companion(image);
+            if (!File.Exists(sidecar)) continue;
+            try
+            {
+                var legacy = SaveForRecycle(image);
+                if (legacy != null && JsonNode.DeepEquals(legacy, ReadLegacy(image)))
+                {
+                    (recycle ?? Images.Recycle)(sidecar);
+                    migrated++;
+                }
+                else kept++;
+            }
+            catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or JsonException) { kept++; }
+        }
+        return (migrated, kept);
+    }
+
     public static void MoveImage(string from, string to)
     {
         if (IsLink(from) || IsLink(to) || File.Exists(to) || Directory.Exists(to)

@@ -29,16 +29,16 @@ internal sealed partial class Shelf : Window
     /// scrolling and the folder watcher time to settle.
     /// </summary>
     public async Task VerifyUi(string dir)
-    { fixtureMode = true; SetFolder(dir, false); await Task.Delay(500); var source = PresentationSource.FromVisual(this);
+    { fixtureMode = true; SetFolder(dir, false); await Task.Delay(500); var source = PresentationSource.FromVisual(this); var check = new SelfCheck { shelf = this, dir = dir, source = source };
         // The PNG list must start out active, so the arrow-key checks below begin from PNG index
         // 0.
         if (!ReferenceEquals(active, png) || png.Items.Count < 20 || webp.Items.Count == 0) throw new Exception("lists");
-        RememberView(); Press(source, Key.Down); if (png.SelectedIndex != 1) throw new Exception("down");
-        Press(source, Key.Right); if (!ReferenceEquals(active,webp) || webp.SelectedIndex!=0) throw new Exception("right");
+        check.CheckFolderTotals(); check.PressKey(Key.Down); if (png.SelectedIndex != 1) throw new Exception("down");
+        check.PressKey(Key.Right); if (!ReferenceEquals(active,webp) || webp.SelectedIndex!=0) throw new Exception("right");
         // Right followed by Left must return to PNG index 1, which shows that switching lists
         // keeps each list's own selection.
-        Press(source, Key.Left); if (!ReferenceEquals(active,png) || png.SelectedIndex!=1) throw new Exception("left did not retain selection");
-        Press(source, Key.Up); if (png.SelectedIndex!=0) throw new Exception("up");
+        check.PressKey(Key.Left); if (!ReferenceEquals(active,png) || png.SelectedIndex!=1) throw new Exception("left did not retain selection");
+        check.PressKey(Key.Up); if (png.SelectedIndex!=0) throw new Exception("up");
         var sc=Scroller(png)??throw new Exception("scroll viewer"); sc.ScrollToTop(); await Task.Delay(130);
         var wheel=new System.Windows.Input.MouseWheelEventArgs(System.Windows.Input.Mouse.PrimaryDevice,Environment.TickCount,-1200){RoutedEvent=System.Windows.Input.Mouse.PreviewMouseWheelEvent};
         // A wheel delta of -1200 must be marked handled and must scroll to an offset between 82
@@ -47,11 +47,11 @@ internal sealed partial class Shelf : Window
         png.RaiseEvent(wheel); await Task.Delay(180); if(!wheel.Handled||sc.VerticalOffset<82||sc.VerticalOffset>90||png.SelectedIndex!=0) throw new Exception("wheel: "+sc.VerticalOffset);
         var added=Path.Combine(dir,"added-in-ui-test.png"); File.Copy(Path.Combine(dir,"sample.png"),added); await Task.Delay(1250);
         if(!png.Items.Cast<Entry>().Any(row=>row.Path==added)) throw new Exception("watcher");
-        RememberView();
+        check.CheckFolderTotals();
         png.SelectedIndex=0; png.ScrollIntoView(png.SelectedItem); await Task.Delay(220); var marked=Selected;
         // ContainerFromItem finds a container only for a realized row, which is why the row is
         // scrolled into view and the code waits first.
-        var box=FindCheck(png.ItemContainerGenerator.ContainerFromItem(marked))??throw new Exception("mark control"); var panel=(DockPanel)(((Grid)Content).Children.OfType<DockPanel>().First());
+        var box=Descendant(png.ItemContainerGenerator.ContainerFromItem(marked))??throw new Exception("mark control"); var panel=(DockPanel)(((Grid)Content).Children.OfType<DockPanel>().First());
         if(Grid.GetRow(panel)!=0||!panel.Children.Contains(editImage)||!panel.Children.Contains(pasteImage)) throw new Exception("image actions are not in the main header");
         if(!editImage.IsEnabled||!pasteImage.IsEnabled) throw new Exception("header actions not enabled for selected image");
         // ClipboardImage is swapped for stubs and restored in finally, so the real clipboard is
@@ -66,7 +66,7 @@ internal sealed partial class Shelf : Window
             // A 1×1 Bgra32 bitmap with a 4-byte stride is enough for the paste action to open the
             // editor.
             ClipboardImage=() => BitmapSource.Create(1,1,96,96,PixelFormats.Bgra32,null,new byte[4],4);
-            await Invoke(pasteImage,"clipboard"); await Invoke(editImage,"selected image");
+            await OpenEditorFromHeader(pasteImage,"clipboard"); await OpenEditorFromHeader(editImage,"selected image");
         }
         finally{ClipboardImage=savedClipboard;}
         int count=png.Items.Count; box.IsChecked=true;
@@ -74,51 +74,51 @@ internal sealed partial class Shelf : Window
         // below 1, rather than removing the row.
         if(!marks.Contains(marked)||png.Items.Count!=count||!remove.IsEnabled||((Panel)VisualTreeHelper.GetParent(box)).Children[1].Opacity>=1) throw new Exception("mark should dim, not remove");
         box.IsChecked=false; if(marks.Count!=0||!remove.IsEnabled) throw new Exception("unchecked");
-        var other=(Entry)png.Items[1]; var webRow=(Entry)webp.SelectedItem; var webCheck=CheckFor(webp,webRow);
-        ClickCheck(webCheck);
+        var other=(Entry)png.Items[1]; var webRow=(Entry)webp.SelectedItem; var webCheck=VisibleBox(webp,webRow);
+        Toggle(webCheck);
         // Ticking a mark in the inactive WebP list must make that list active and show its image
         // in the title and the preview.
         if(!ReferenceEquals(active,webp)||!object.Equals(Selected,webRow)||title.Text!=Path.GetFileName(webRow.Path)) throw new Exception("WebP check should select its image");
         // The preview loads asynchronously, so this polls for at most 60 × 50 ms = 3 s.
         for(int i=0;i<60&&image.Source==null;i++)await Task.Delay(50);
         if(image.Source==null) throw new Exception("checked WebP preview");
-        var otherCheck=CheckFor(png,other);
-        ClickCheck(otherCheck);
+        var otherCheck=VisibleBox(png,other);
+        Toggle(otherCheck);
         if(!ReferenceEquals(active,png)||!object.Equals(Selected,other)||title.Text!=Path.GetFileName(other.Path)) throw new Exception("PNG check should select its image");
         for(int i=0;i<60&&image.Source==null;i++)await Task.Delay(50);
         if(image.Source==null) throw new Exception("checked PNG preview");
         // Unticking the WebP mark while the PNG list is active must not switch the selection back
         // to WebP.
-        ClickCheck(webCheck);
+        Toggle(webCheck);
         if(!ReferenceEquals(active,png)||!object.Equals(Selected,other)||marks.Contains(webRow)) throw new Exception("unchecking must not switch preview");
         // batchPng ticks every PNG row at once, and the preview must stay on other.
-        ClickCheck(otherCheck); batchPng.RaiseEvent(new RoutedEventArgs(System.Windows.Controls.Primitives.ButtonBase.ClickEvent));
+        Toggle(otherCheck); batchPng.RaiseEvent(new RoutedEventArgs(System.Windows.Controls.Primitives.ButtonBase.ClickEvent));
         if(!object.Equals(Selected,other)||marks.Count!=png.Items.Count) throw new Exception("bulk check must not switch preview");
         clearPng.RaiseEvent(new RoutedEventArgs(System.Windows.Controls.Primitives.ButtonBase.ClickEvent));
         if(!object.Equals(Selected,other)||marks.Count!=0) throw new Exception("bulk clear must not switch preview");
-        ClickCheck(otherCheck); ClickCheck(webCheck);
+        Toggle(otherCheck); Toggle(webCheck);
         // With onlyChecked on, both lists shrink to the two marked rows. The filter must then
         // combine with search without dropping any marks.
         onlyChecked.IsChecked=true;
         if(png.Items.Count!=1||!object.Equals(png.Items[0],other)||webp.Items.Count!=1||!object.Equals(webp.Items[0],webRow)||marks.Count!=2) throw new Exception("checked filter must show checked PNG and WebP");
-        RememberView();
+        check.CheckFolderTotals();
         searchBox.Text="match-no-test-prompt-xyz";
         if(png.Items.Count+webp.Items.Count!=0||marks.Count!=2) throw new Exception("checked filter should combine with search without clearing marks");
         searchBox.Clear();
         // Yielding at ApplicationIdle lets the lists rebuild and regenerate their row containers
-        // before CheckFor looks up a check box.
+        // before VisibleBox looks up a check box.
         await base.Dispatcher.InvokeAsync(() => { }, System.Windows.Threading.DispatcherPriority.ApplicationIdle);
-        var visibleWebMark=CheckFor(webp,webRow);
+        var visibleWebMark=VisibleBox(webp,webRow);
         await base.Dispatcher.InvokeAsync(() => { }, System.Windows.Threading.DispatcherPriority.ApplicationIdle);
         if(!visibleWebMark.IsChecked.GetValueOrDefault()) throw new Exception("checked row control not initialized");
-        ClickCheck(visibleWebMark);
+        Toggle(visibleWebMark);
         await base.Dispatcher.InvokeAsync(() => { }, System.Windows.Threading.DispatcherPriority.ApplicationIdle);
         // Under the checked-only filter, unticking must hide the row at once, leaving WebP 0, PNG
         // 1 and marks 1.
         if(webp.Items.Count!=0||png.Items.Count!=1||marks.Count!=1) throw new Exception($"unchecking should immediately hide the row: {webp.Items.Count}/{png.Items.Count}/{marks.Count}");
         // Z toggles the mark on the selected row, so the last checked row must disappear and both
         // lists end up empty.
-        png.SelectedItem=other; Press(source, Key.Z); await base.Dispatcher.InvokeAsync(() => { }, System.Windows.Threading.DispatcherPriority.ApplicationIdle);
+        png.SelectedItem=other; check.PressKey(Key.Z); await base.Dispatcher.InvokeAsync(() => { }, System.Windows.Threading.DispatcherPriority.ApplicationIdle);
         if(png.Items.Count+webp.Items.Count!=0||marks.Count!=0) throw new Exception("Z should hide the last checked row");
         batchPng.RaiseEvent(new RoutedEventArgs(System.Windows.Controls.Primitives.ButtonBase.ClickEvent)); await base.Dispatcher.InvokeAsync(() => { }, System.Windows.Threading.DispatcherPriority.ApplicationIdle);
         // Ticking all PNGs while the filter is on must bring back all count PNG rows and no WebP
@@ -129,26 +129,26 @@ internal sealed partial class Shelf : Window
         if(png.Items.Count!=0||marks.Count!=0) throw new Exception("batch clear should hide rows");
         // Ticking and then unticking other makes it the selected image again without leaving a
         // mark, so the preview has an image for the size checks.
-        onlyChecked.IsChecked=false; ClickCheck(CheckFor(png,other)); ClickCheck(CheckFor(png,other));
+        onlyChecked.IsChecked=false; Toggle(VisibleBox(png,other)); Toggle(VisibleBox(png,other));
         for(int i=0;i<60&&image.Source==null;i++)await Task.Delay(50);
-        webCheck=CheckFor(webp,webRow); box=CheckFor(png,marked); box.IsChecked=true;
+        webCheck=VisibleBox(webp,webRow); box=VisibleBox(png,marked); box.IsChecked=true;
         // Each row panel holds exactly one Image next to its check box. The size pairs passed to
-        // ResizeCard differ between the normal and large thumbnail settings, and switching back
-        // must restore the first pair.
+        // CheckThumbnailSwitch differ between the normal and large thumbnail settings, and
+        // switching back must restore the first pair.
         var larger=(System.Windows.Controls.Image)((Panel)VisualTreeHelper.GetParent(box)).Children.OfType<System.Windows.Controls.Image>().Single();
         var smallWeb=(System.Windows.Controls.Image)((Panel)VisualTreeHelper.GetParent(webCheck)).Children.OfType<System.Windows.Controls.Image>().Single();
-        ResizeCard(larger,smallWeb,60,48);
-        largeThumbs.IsChecked=true; ResizeCard(larger,smallWeb,108,86);
-        largeThumbs.IsChecked=false; ResizeCard(larger,smallWeb,60,48);
+        check.pngThumb=larger; check.webThumb=smallWeb; check.other=other; check.selected=marked; check.CheckThumbnailSwitch(60,48);
+        largeThumbs.IsChecked=true; check.CheckThumbnailSwitch(108,86);
+        largeThumbs.IsChecked=false; check.CheckThumbnailSwitch(60,48);
         // Delete at PNG index 1 (other) must recycle only that file and leave marked with its
         // mark. The wait polls busy for at most 4 s.
-        png.SelectedIndex=1; Press(source, Key.Delete); for(int i=0;i<40&&busy;i++)await Task.Delay(100);
+        png.SelectedIndex=1; check.PressKey(Key.Delete); for(int i=0;i<40&&busy;i++)await Task.Delay(100);
         if(File.Exists(other.Path)||!File.Exists(marked.Path)||marks.Count!=1) throw new Exception("Delete should affect selected only");
         // RemoveEntries then recycles the one remaining marked file, which leaves count−2 PNG
         // rows.
         await RemoveEntries(marks.ToArray()); if(File.Exists(marked.Path)||marks.Count!=0||png.Items.Count!=count-2) throw new Exception("batch did not recycle check");
         // A favourite must survive Delete, and its file and favourite state must both remain.
-        png.SelectedIndex=0; var star=Selected; ToggleFavorite(star); Press(source, Key.Delete); await Task.Delay(250);
+        png.SelectedIndex=0; var star=Selected; ToggleFavorite(star); check.PressKey(Key.Delete); await Task.Delay(250);
         if(!File.Exists(star.Path)||!Favorite(star)) throw new Exception("favorite delete guard");
         onlyFavorites.IsChecked=true; if(png.Items.Count!=1||!object.Equals(Selected,star)) throw new Exception("favorite filter");
         onlyFavorites.IsChecked=false; ToggleFavorite(star);
@@ -157,14 +157,13 @@ internal sealed partial class Shelf : Window
         // must add exactly two WebP rows and clear the marks.
         int webBefore=webp.Items.Count; trash.IsChecked=false; await ConvertOne(false);
         if(webp.Items.Count!=webBefore+2||marks.Count!=0) throw new Exception("batch conversion");
-        RememberView();
-        // Every row left visible by the search must have a first prompt word accepted by
-        // FirstWord.
-        searchBox.Text="test"; if(png.Items.Count==0||!png.Items.Cast<Entry>().All(FirstWord)) throw new Exception("prompt word filter");
+        check.CheckFolderTotals();
+        // Every row left visible by the search must have a prompt that HasTestPrompt accepts.
+        searchBox.Text="test"; if(png.Items.Count==0||!png.Items.Cast<Entry>().All(check.HasTestPrompt)) throw new Exception("prompt word filter");
         // Adding a tag that nothing carries must empty both lists, because selected tags are
         // combined with the search.
         tagsSelected.Add("no-such-tag"); Refresh(null); if(png.Items.Count+webp.Items.Count!=0) throw new Exception("tag AND filter");
-        RememberView(); searchBox.Clear(); tagsSelected.Clear(); Refresh(null);
+        check.CheckFolderTotals(); searchBox.Clear(); tagsSelected.Clear(); Refresh(null);
         var thumb=Directory.EnumerateFiles(dir,"thumb-*.png").First(); var info=PromptInfo.Read(thumb,true);
         // The thumbnail's prompt data must be stored in the collection file and not in a companion
         // file, and it must keep the maximum unsigned 64-bit seed and the tag test.

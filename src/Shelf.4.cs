@@ -188,22 +188,22 @@ internal sealed partial class Shelf : Window {
         } finally { busy = false; UpdateButtons(); }
     }
     public async Task VerifyTrashButton(string dir) {
-        SetFolder(dir, false);
-        Create("one.png"); UpdateButtons();
+        SetFolder(dir, false); var folder = new FolderState { dir = dir };
+        Create("one.png", ref folder); UpdateButtons();
         // With nothing marked, the button label names the selected image.
         if (!remove.IsEnabled || !Equals(remove.Content, "選択画像をごみ箱へ")) throw new Exception("single action label");
         await RemoveMarked(false);
-        if (Exists("one.png") || !Exists("selected.png") || !Exists("checked.png")) throw new Exception("single action scope");
+        if (Exists("one.png", ref folder) || !Exists("selected.png", ref folder) || !Exists("checked.png", ref folder)) throw new Exception("single action scope");
         // One marked file must take precedence over the selection on the next removal.
-        Create("selected.png"); marks.Add(allRows.Single(x => Path.GetFileName(x.Path) == "checked.png")); UpdateButtons();
+        Create("selected.png", ref folder); marks.Add(allRows.Single(x => Path.GetFileName(x.Path) == "checked.png")); UpdateButtons();
         if (!remove.IsEnabled || !Equals(remove.Content, "チェックした 1 枚をごみ箱へ")) throw new Exception("marked action label");
         await RemoveMarked(false);
-        if (Exists("checked.png") || !Exists("selected.png")) throw new Exception("checks must take precedence");
-        Create("selected.png");
+        if (Exists("checked.png", ref folder) || !Exists("selected.png", ref folder)) throw new Exception("checks must take precedence");
+        Create("selected.png", ref folder);
         favorites.Add(Selected!.Path); UpdateButtons();
         if (remove.IsEnabled) throw new Exception("favorite button protection");
         await RemoveMarked(false);
-        if (!Exists("selected.png")) throw new Exception("favorite was recycled");
+        if (!Exists("selected.png", ref folder)) throw new Exception("favorite was recycled");
         File.WriteAllText(Path.Combine(dir, "trash-button.ok"), "PASS: no marks uses selected, marked takes priority, favorites protected");
     }
     /// <summary>
@@ -319,6 +319,16 @@ internal sealed partial class Shelf : Window {
         foreach (var cb in Descendants<CheckBox>(png).Concat(Descendants<CheckBox>(webp)))
             if (cb.DataContext is Entry row) { cb.IsChecked = marks.Contains(row); SetMarkDim(cb); }
         UpdateButtons(); ScheduleCheckedRefresh();
+    }
+    /// <summary>
+    /// Every T in the visual tree below parent, depth first.
+    /// </summary>
+    static IEnumerable<T> Descendants<T>(DependencyObject parent) where T : DependencyObject {
+        for (var i = 0; i < VisualTreeHelper.GetChildrenCount(parent); i++) {
+            var child = VisualTreeHelper.GetChild(parent, i);
+            if (child is T found) yield return found;
+            foreach (var below in Descendants<T>(child)) yield return below;
+        }
     }
     static bool PngRow(Entry row) => Path.GetExtension(row.Path).Equals(".png", StringComparison.OrdinalIgnoreCase);
     /// <summary>

@@ -286,6 +286,18 @@ internal sealed partial class Shelf : Window
         long before_bytes, long after_bytes,
         MuseBatchIssue[] issues, int omitted_issues);
 
+    /// <summary>
+    /// The open_image reply as PromptPayload builds it: the prompts kept so far, the seeds, the
+    /// image's details and whether a prompt was cut.
+    /// </summary>
+    struct PayloadState
+    {
+        public List<string> prompts;
+        public string[] seeds;
+        public PromptInfo meta;
+        public bool shortened;
+    }
+
     static object Payload(ref PayloadState b)
     {
         return new
@@ -300,7 +312,7 @@ internal sealed partial class Shelf : Window
     /// <summary>
     /// Wraps the paths in the FileDrop format used by dragged files.
     /// </summary>
-    internal static DataObject DropOf(params string[] files) => new(DataFormats.FileDrop, files);
+    internal static DataObject FileDropData(params string[] files) => new(DataFormats.FileDrop, files);
 
     internal static void Toggle(CheckBox box)
     {
@@ -326,6 +338,25 @@ internal sealed partial class Shelf : Window
         for (var i = 0; i < VisualTreeHelper.GetChildrenCount(o); i++)
             if (Descendant(VisualTreeHelper.GetChild(o, i)) is { } found) return found;
         return null;
+    }
+
+    /// <summary>
+    /// The folder that a self-check creates, looks up and selects its files in.
+    /// </summary>
+    struct FolderState
+    {
+        public string dir;
+    }
+
+    /// <summary>
+    /// Writes the named file into the folder, over one already there, then refreshes the lists and
+    /// selects it.
+    /// </summary>
+    void Create(string leaf, ref FolderState b)
+    {
+        File.WriteAllText(Path.Combine(b.dir, leaf), leaf);
+        Refresh();
+        Select(leaf, ref b);
     }
 
     bool Exists(string leaf, ref FolderState b) => File.Exists(Path.Combine(b.dir, leaf));

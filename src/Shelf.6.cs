@@ -6,6 +6,7 @@
  * Images.Preview. Every handler shares the loading, playing and closed flags. Loop, shuffle and
  * interval changes are written back to the owning Shelf so they carry over to the next show.
  */
+using System.IO;
 using System.IO.Compression;
 using System.Windows;
 using System.Windows.Controls;
@@ -145,17 +146,18 @@ internal sealed partial class Shelf : Window
 			Button prev = new() { Content = "← 前へ" }, next = new() { Content = "次へ →" }, close = new() { Content = "閉じる（Esc）" };
 			CheckBox loop = new() { Content = "ループ", Foreground = Brushes.White, IsChecked = shelf.slideLoop };
 			CheckBox shuffle = new() { Content = "ランダム", Foreground = Brushes.White, IsChecked = shelf.slideRandom };
-			controls.Children.Add(prev); controls.Children.Add(pause); controls.Children.Add(next);
+			SlideBar bar = new() { controls = controls, loop = loop, shuffle = shuffle, state = new SlideState { shelf = shelf, slide = this, order = order } };
+			bar.AddControl(prev); bar.AddControl(pause); bar.AddControl(next);
 			controls.Children.Add(new TextBlock { Text = "間隔", Foreground = Brushes.White, VerticalAlignment = VerticalAlignment.Center, Margin = new(12, 0, 4, 0) });
-			controls.Children.Add(interval); controls.Children.Add(seconds); controls.Children.Add(loop); controls.Children.Add(shuffle); controls.Children.Add(close);
+			bar.AddControl(interval); controls.Children.Add(seconds); bar.AddControl(loop); bar.AddControl(shuffle); bar.AddControl(close);
 			// The value is set before ValueChanged is hooked, so the first setting neither writes
 			// back nor restarts the timer.
 			interval.Value = shelf.slideSeconds; PaintInterval();
 			interval.ValueChanged += (_, _) => { shelf.slideSeconds = interval.Value; PaintInterval(); RestartTimer(); };
-			loop.Click += (_, _) => shelf.slideLoop = loop.IsChecked == true;
+			loop.Click += bar.LoopChanged;
 			// Rebuilds the order around the picture on screen, so switching shuffle never jumps to
 			// another picture.
-			shuffle.Click += (_, _) => { shelf.slideRandom = shuffle.IsChecked == true; order.Reset(order.Current, shelf.slideRandom); RestartTimer(); };
+			shuffle.Click += bar.ShuffleChanged;
 			prev.Click += async (_, _) => await Move(-1, false); next.Click += async (_, _) => await Move(1, false);
 			pause.Click += async (_, _) => await Toggle(); close.Click += (_, _) => Close();
 			Loaded += async (_, _) => await Move(0, false);
@@ -190,25 +192,26 @@ internal sealed partial class Shelf : Window
 			}
 		}
 		/// <summary>
-		/// Self-check of the controls. It waits up to 12 seconds for a load, then pauses at a 0.5
-		/// second interval and confirms nothing advanced. It then plays through to second and
-		/// wrapped, switches loop on until first comes back, and ends with loop off.
+		/// Self-check of the controls, with 12 seconds for all its waits, each of which throws when
+		/// it runs out. It waits for first to show, then pauses at a 0.5 second interval and
+		/// confirms nothing advanced. It then plays through second to the end, where the show stops
+		/// with loop off, switches loop on until wrapped and then first come back, and ends with
+		/// loop off.
 		/// </summary>
 		public async Task VerifyControls(string first, string second, string wrapped)
 		{
-			DateTime deadline = DateTime.UtcNow.AddSeconds(12);
-			while (loading && DateTime.UtcNow < deadline) await Task.Delay(50);
+			SlideProbe probe = new() { deadline = DateTime.UtcNow.AddSeconds(12), slide = this, first = first, second = second, wrapped = wrapped };
+			await probe.WaitFor(probe.OnFirst);
 			// A null second means two pictures are expected, otherwise three.
 			if (order.Count != (second == null ? 2 : 3)) throw new Exception("wrong filtered slideshow count");
 			SetPlaying(false); interval.Value = .5; await Task.Delay(650);
-			if (Path.GetFileName(order.Current) != first || timer.IsEnabled) throw new Exception("paused timer");
+			if (!probe.OnFirst() || timer.IsEnabled) throw new Exception("paused timer");
 			SetPlaying(true); RestartTimer();
-			if (second != null) { deadline = DateTime.UtcNow.AddSeconds(12); while (Path.GetFileName(order.Current) != second && DateTime.UtcNow < deadline) await Task.Delay(50); }
-			deadline = DateTime.UtcNow.AddSeconds(12);
-			while (Path.GetFileName(order.Current) != wrapped && DateTime.UtcNow < deadline) await Task.Delay(50);
+			if (second != null) await probe.WaitFor(probe.OnSecond);
+			await probe.WaitFor(probe.Idle);
 			shelf.slideLoop = true; SetPlaying(true); RestartTimer();
-			deadline = DateTime.UtcNow.AddSeconds(12);
-			while (Path.GetFileName(order.Current) != first && DateTime.UtcNow < deadline) await Task.Delay(50);
+			await probe.WaitFor(probe.OnWrapped);
+			await probe.WaitFor(probe.OnFirst);
 			shelf.slideLoop = false;
 		}
 		private async Task Toggle()

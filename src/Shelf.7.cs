@@ -23,6 +23,15 @@ sealed partial class Shelf : Window
     sealed partial class SlideWindow : Window
     {
         /// <summary>
+        /// The show that a SlideBar's handlers change: the owning shelf, the window and its order.
+        /// </summary>
+        sealed class SlideState
+        {
+            public Shelf shelf;
+            public SlideWindow slide;
+            public SlideOrder order;
+        }
+        /// <summary>
         /// Every field stays null until assigned, so controls, loop, shuffle and state must all be
         /// set before AddControl or either change handler runs.
         /// </summary>

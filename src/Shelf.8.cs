@@ -51,6 +51,15 @@ internal sealed partial class Shelf : Window
         if (!await opened.Task) throw new Exception("header did not open editor: " + label);
     }
 
+    /// <summary>
+    /// Answers list_images with one page of the folder's images.
+    /// </summary>
+    async Task<string> ListForMuse(MuseMailbox box, MuseMailbox.Request req, string root)
+    {
+        await box.Reply(req, "listed", await SearchData(root, req));
+        return "listed";
+    }
+
     // Lists the folder's images on a worker, newest first, then by name.
     async Task<object> SearchData(string root, MuseMailbox.Request req)
     {
@@ -62,14 +71,34 @@ internal sealed partial class Shelf : Window
             .ThenBy(f => f.Name, StringComparer.OrdinalIgnoreCase)
             .ToArray());
         var page = new List<object>();
-        int? next = (long)req.Offset + page.Count >= rows.Length || page.Count <= 0 ? null : req.Offset + page.Count;
-        return new { items = page, next_offset = next, total = rows.Length };
+        // The page starts at Offset and takes at most Limit images, stopping before the reply
+        // would no longer fit. An image whose details can't be read is listed without them.
+        for (var i = req.Offset; i < rows.Length && page.Count < req.Limit; i++)
+        {
+            var file = rows[i];
+            PromptInfo? info = null;
+            try { info = await Probe(new Entry(file.FullName, file.LastWriteTimeUtc, file.Length)); } catch { }
+            page.Add(new { name = file.Name, size = file.Length, modified = file.LastWriteTimeUtc, seeds = info?.Seeds ?? [], prompts = info?.OriginalPrompts ?? [] });
+            if (MuseMailbox.FitsReply(req, "listed", Data())) continue;
+            page.RemoveAt(page.Count - 1);
+            break;
+        }
+        return Data();
+        object Data()
+        {
+            int? next = (long)req.Offset + page.Count >= rows.Length || page.Count <= 0 ? null : req.Offset + page.Count;
+            return new { items = page, next_offset = next, total = rows.Length };
+        }
     }
 
     Task<PromptInfo> Probe(Entry entry) => Task.Run(() => PromptInfo.Read(entry.Path, false));
 
-    async Task OpenExternalImage(string file)
+    /// <summary>
+    /// Holds off other opens while it runs, and returns whether the image was shown.
+    /// </summary>
+    async Task<bool> OpenExternalImage(string file)
     {
+        openingExternalImage = true;
         try
         {
             var extension = Path.GetExtension(file);
@@ -91,12 +120,14 @@ internal sealed partial class Shelf : Window
                 }
                 EditorWindow.ShowPasted(this, bitmap, path);
             });
+            return true;
         }
         catch (Exception ex)
         {
             // A failed read or decode shows the exception message in the status bar rather than
             // propagating.
             Dispatcher.Invoke(() => { status.Text = "画像を開けませんでした: " + ex.Message; });
+            return false;
         }
         finally
         {

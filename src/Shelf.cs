@@ -234,15 +234,14 @@ sealed partial class Shelf:Window{
     /// or dropped if none does, and later prompts are left out. A high surrogate at the cut point
     /// shortens the prefix by one, so 1200 becomes 1199 and the pair is not split.
     /// </summary>
-    static object PromptPayload(MuseMailbox.Request req,PromptInfo meta){var seeds=meta?.Seeds??Array.Empty<string>();var prompts=new List<string>();bool shortened=false;
-        foreach(var prompt in meta?.OriginalPrompts??Array.Empty<string>()){prompts.Add(prompt);if(MuseMailbox.FitsReply(req,"opened",PromptPayload()))continue;
-            shortened=true;prompts.RemoveAt(prompts.Count-1);
+    static object PromptPayload(MuseMailbox.Request req,PromptInfo meta){var b=new PayloadState{seeds=meta?.Seeds??Array.Empty<string>(),prompts=new List<string>(),meta=meta};var prompts=b.prompts;
+        foreach(var prompt in meta?.OriginalPrompts??Array.Empty<string>()){prompts.Add(prompt);if(MuseMailbox.FitsReply(req,"opened",Payload(ref b)))continue;
+            b.shortened=true;prompts.RemoveAt(prompts.Count-1);
             for(int length=Math.Min(prompt.Length,1200);length>0;length/=2){if(char.IsHighSurrogate(prompt[length-1]))length--;if(length==0)break;
-                prompts.Add(prompt.Substring(0,length));if(MuseMailbox.FitsReply(req,"opened",PromptPayload()))break;prompts.RemoveAt(prompts.Count-1);} break;}
-        return PromptPayload();
-        // The local function reads the current prompts list, so each FitsReply call measures the
-        // reply as it would be sent at that moment.
-        object PromptPayload()=>new{Prompts=prompts.ToArray(),Seeds=seeds,Shortened=shortened,Width=meta?.Width,Height=meta?.Height};}
+                prompts.Add(prompt.Substring(0,length));if(MuseMailbox.FitsReply(req,"opened",Payload(ref b)))break;prompts.RemoveAt(prompts.Count-1);} break;}
+        // Payload reads the current prompts list, so each FitsReply call measures the reply as it
+        // would be sent at that moment.
+        return Payload(ref b);}
     /// <summary>
     /// Checks run in order: replay a stored outcome, then check the name and root, existence, that
     /// the file is not a link, and favourite status. Marking needs no epoch check. Types other than
@@ -294,49 +293,36 @@ sealed partial class Shelf:Window{
         if(!museBatchOutcomes.TryGetValue(req.Id,out var outcome)){outcome=await ProcessMuseBatch(req.Type,root,epoch);museBatchOutcomes[req.Id]=outcome;}
         await box.Reply(req,outcome.Status,outcome.Data);museBatchOutcomes.Remove(req.Id);return "batch_reported";}
     /// <summary>
-    /// Any type other than trash_checked converts. Items are checked entries under root, including
-    /// subfolders: root "D:\img\" becomes the prefix "D:\img\" after trimming and re-adding one
-    /// separator, so "D:\img2\a.png" is excluded.
+    /// Any type other than trash_checked converts, and a conversion takes only PNGs. Items are
+    /// checked entries under root, including subfolders: root "D:\img\" becomes the prefix
+    /// "D:\img\" after trimming and re-adding one separator, so "D:\img2\a.png" is excluded.
+    /// ConvertRun takes each row in turn and counts the outcome.
     /// </summary>
     async Task<MuseBatchOutcome> ProcessMuseBatch(string type,string root,int epoch){
         bool converting=type!="trash_checked";bool recycleOriginal=type=="convert_checked_recycle";
-        var items=marks.Where(x=>x.Path.StartsWith(root.TrimEnd(IO.Path.DirectorySeparatorChar,IO.Path.AltDirectorySeparatorChar)+IO.Path.DirectorySeparatorChar,StringComparison.OrdinalIgnoreCase))
-            .OrderBy(x=>x.Path,StringComparer.OrdinalIgnoreCase).ToArray();
-        int done=0,failed=0,skipped=0,converted=0,recycled=0,issueCount=0;long before=0,after=0;var issues=new List<MuseBatchIssue>();
-        // At most 200 issues are kept; Issue_Count_Limited tells the reply the list was cut.
-        void Issue(string file,string reason){if(issueCount>=200)return;issues.Add(new MuseBatchIssue{File=file,Reason=reason});issueCount++;}
-        if(!LocalPlain(root)){Issue(null,"invalid_folder");return Outcome("invalid_folder");}
-        if(items.Length==0){Issue(null,converting?"no_checked_png":"no_checked_images");status.Text=converting?"チェック済みのPNGがありません。":"チェック済みの画像がありません。";return Outcome("no_checked");}
-        if(!MuseActive(epoch,root)){skipped=items.Length;Issue(null,"stopped");return Outcome("stopped");}
         // Quality is read once, so moving the slider during the batch does not affect it.
-        int q=(int)quality.Value;busy=true;UpdateButtons();status.Text=converting?"ミューズの一括変換を実行中…":"ミューズの一括ごみ箱送りを実行中…";
-        try{for(int i=0;i<items.Length;i++){if(!MuseActive(epoch,root)){skipped+=items.Length-i;Issue(null,"stopped");break;}var row=items[i];var file=IO.Path.GetFileName(row.Path);
-            if(Favorite(row)){skipped++;Issue(file,"protected");continue;}
-            if(!marks.Contains(row)){skipped++;Issue(file,"unchecked");continue;}
-            var result=await Task.Run(async()=>{
-                // A conversion succeeds only if the source is unchanged both before and after
-                // ConvertOnThread; sizes reported after a change still count toward converted.
-                if(converting){var old=new IO.FileInfo(row.Path);if(!LocalPlain(row.Path)||!old.Exists||old.Length!=row.Size||old.LastWriteTimeUtc!=row.Date)return("changed",0L,0L,false);
-                    var converted=await ConvertOnThread(row.Path,q);
-                    var live=new IO.FileInfo(row.Path);
-                    if(!LocalPlain(row.Path)||!live.Exists||live.Length!=row.Size||live.LastWriteTimeUtc!=row.Date)return("changed",converted.Before,converted.After,false);
-                    return("",converted.Before,converted.After,true);}
-                var source=new IO.FileInfo(row.Path);
-                if(!LocalPlain(row.Path)||!source.Exists||source.Length!=row.Size||source.LastWriteTimeUtc!=row.Date)return("changed",source.Exists?source.Length:0L,0L,false);
-                await RemoveEntries(new[]{row});
-                return IO.File.Exists(row.Path)?("failed",source.Length,0L,false):("",source.Length,0L,true);});
+        var run=new ConvertRun{shelf=this,root=root,epoch=epoch,converting=converting,recycleOriginal=recycleOriginal,quality=(int)quality.Value};
+        var items=run.items=marks.Where(x=>x.Path.StartsWith(root.TrimEnd(IO.Path.DirectorySeparatorChar,IO.Path.AltDirectorySeparatorChar)+IO.Path.DirectorySeparatorChar,StringComparison.OrdinalIgnoreCase)&&run.Accepts(x))
+            .OrderBy(x=>x.Path,StringComparer.OrdinalIgnoreCase).ToArray();
+        if(!LocalPlain(root)){run.NoteIssue(null,"invalid_folder");return run.Complete("invalid_folder");}
+        if(items.Length==0){run.NoteIssue(null,converting?"no_checked_png":"no_checked_images");status.Text=converting?"チェック済みのPNGがありません。":"チェック済みの画像がありません。";return run.Complete("no_checked");}
+        if(!MuseActive(epoch,root)){run.skipped=items.Length;run.NoteIssue(null,"stopped");return run.Complete("stopped");}
+        busy=true;UpdateButtons();status.Text=converting?"ミューズの一括変換を実行中…":"ミューズの一括ごみ箱送りを実行中…";
+        try{for(int i=0;i<items.Length;i++){if(!MuseActive(epoch,root)){run.skipped+=items.Length-i;run.NoteIssue(null,"stopped");break;}var row=items[i];var file=IO.Path.GetFileName(row.Path);
+            if(Favorite(row)){run.skipped++;run.NoteIssue(file,"protected");continue;}
+            if(!marks.Contains(row)){run.skipped++;run.NoteIssue(file,"unchecked");continue;}
+            // Sizes reported for a conversion whose original then could not be recycled still
+            // count toward converted.
+            var result=await Task.Run(()=>run.Process(row));
             // Each success removes the mark, so a replayed or repeated batch does not handle the
             // same image again.
-            if(result.Item3>0){converted++;before+=result.Item2;after+=result.Item3;}if(result.Item4){done++;if(recycleOriginal)recycled++;marks.Remove(row);}else failed++;if(result.Item1.Length!=0)Issue(file,result.Item1);}
+            if(result.newSize>0){run.converted++;run.before+=result.oldSize;run.after+=result.newSize;}if(result.changed){run.done++;if(recycleOriginal)run.recycled++;marks.Remove(row);}else run.failed++;if(result.reason.Length!=0)run.NoteIssue(file,result.reason);}
             bool stopped=!MuseActive(epoch,root);
-            if(!stopped){Refresh();ApplyVisibleMarks();status.Text="ミューズの一括"+(converting?"変換":"ごみ箱送り")+"：成功 "+done+" 枚、失敗 "+failed+" 枚、対象外 "+skipped+" 枚。";}
+            if(!stopped){Refresh();ApplyVisibleMarks();status.Text="ミューズの一括"+(converting?"変換":"ごみ箱送り")+"：成功 "+run.done+" 枚、失敗 "+run.failed+" 枚、対象外 "+run.skipped+" 枚。";}
             // "stopped" wins over everything else. With no failures or skips the status is "done",
             // for example 3 done, 1 failed gives "partial", and 0 done with 2 failed and nothing
             // converted gives "failed".
-            return Outcome(stopped?"stopped":failed+skipped==0?"done":done>0||converted>0?"partial":"failed");}
+            return run.Complete(stopped?"stopped":run.failed+run.skipped==0?"done":run.done>0||run.converted>0?"partial":"failed");}
         finally{busy=false;UpdateButtons();}
-        // Bytes_Saved is null when the output grew, since before minus after would be negative.
-        MuseBatchOutcome Outcome(string status)=>new MuseBatchOutcome{
-            Status=status,Data=new{Converted=converting,Done=done,Failed=failed,Skipped=skipped,Converted_PNG=converted,Recycled_Original=recycled,Before_Bytes=before,After_Bytes=after,Bytes_Saved=before>=after?before-after:(long?)null,Issues=issues.ToArray(),Issue_Count_Limited=issueCount>=200}};
     }
 }
