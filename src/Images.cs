@@ -44,8 +44,10 @@ static class Images
             if (length < 0 || at + 12L + length > data.Length || type == "IEND") break;
             ReadOnlySpan<byte> body = data.AsSpan(at + 8, length);
             at += 12 + length;
+            if (type is not ("tEXt" or "zTXt" or "iTXt")) continue;
+            // Each begins with its keyword and a zero byte.
             int end = body.IndexOf((byte)0);
-            if (end <= 0 || type is not ("tEXt" or "zTXt" or "iTXt")) continue;
+            if (end <= 0) continue;
             string key = Encoding.Latin1.GetString(body[..end]);
             body = body[(end + 1)..];
             string text;
@@ -77,7 +79,7 @@ static class Images
 
     static JsonElement Value(string text)
     {
-        if (text.TrimStart().StartsWith('{') || text.TrimStart().StartsWith('['))
+        if (text.TrimStart() is ['{' or '[', ..])
             try
             {
                 using var document = JsonDocument.Parse(text);

@@ -241,7 +241,7 @@ internal sealed partial class Shelf : Window
         if (!shelf.AllowDrop || !shelf.openImage.IsEnabled)
             throw new Exception("open or drop not available");
 
-        // The probe counts each image presented and checks that it decoded to 7×5 and frozen.
+        // The probe counts each image presented and checks its decoded size.
         PasteProbe probe = new() { shelf = shelf, png = png, jpeg = jpeg, image = image };
         shelf.PresentImageForTest = probe.CheckDecoded;
         shelf.PickImageFileForTest = () => png;
@@ -294,7 +294,7 @@ internal sealed partial class Shelf : Window
         // The shelf is shown so it has a PresentationSource, which the synthetic key events below
         // need.
         shelf.Show();
-        shelf.PresentImageForTest = probe.CheckDecoded;
+        shelf.PresentImageForTest = probe.CheckClipboard;
 
         // ClipboardData and PasteModifiers replace the real clipboard and keyboard state. A PNG
         // stream on the clipboard opens through the paste button (calls 4).
