@@ -55,7 +55,15 @@ sealed class MuseHost : IDisposable
 
     void Handle(HttpListenerContext context)
     {
-        using var response = context.Response;
+        // Close() ends the response and keeps the connection for the next request; disposing the
+        // response would force the connection closed.
+        var response = context.Response;
+        try { Respond(context, response); }
+        finally { response.Close(); }
+    }
+
+    void Respond(HttpListenerContext context, HttpListenerResponse response)
+    {
         string input;
         using (var reader = new StreamReader(context.Request.InputStream, Encoding.UTF8)) input = reader.ReadToEnd();
         int code; string? body;
