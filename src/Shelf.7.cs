@@ -403,7 +403,7 @@ sealed partial class Shelf : Window
                         bool flag2 = this.startup.activate != null && Directory.Exists(this.startup.activate);
                         if (flag2)
                         {
-                            this.shelf.SetFolder(this.startup.activate, true);
+                            this.shelf.SetFolder(Path.GetFullPath(this.startup.activate), true);
                         }
                         else
                         {
