@@ -57,13 +57,13 @@ sealed class MuseHost : IDisposable
     {
         // Close() ends the response and keeps the connection for the next request; disposing the
         // response would force the connection closed.
-        var response = context.Response;
-        try { Respond(context, response); }
-        finally { response.Close(); }
+        try { Respond(context); }
+        finally { context.Response.Close(); }
     }
 
-    void Respond(HttpListenerContext context, HttpListenerResponse response)
+    void Respond(HttpListenerContext context)
     {
+        var response = context.Response;
         string input;
         using (var reader = new StreamReader(context.Request.InputStream, Encoding.UTF8)) input = reader.ReadToEnd();
         int code; string? body;
