@@ -455,7 +455,7 @@ static class Program
 
                 // Flipping one bit of the stored ciphertext must make decoding throw, so a changed
                 // input is rejected rather than decoded.
-                var modifiedCiphertext = Convert.FromBase64String(after.Ciphertext!);
+                var modifiedCiphertext = Convert.FromBase64String(after.Ciphertext!.Replace('-', '+').Replace('_', '/'));
                 modifiedCiphertext[13] ^= 1;
                 wrongKeyRejected = false;
                 try { LocalPromptRestore.Decode(Convert.ToBase64String(modifiedCiphertext), File.ReadAllBytes(key)); }

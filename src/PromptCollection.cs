@@ -134,12 +134,12 @@ internal static class PromptCollection
                     using (var s = new FileStream(tmp, FileMode.CreateNew, FileAccess.Write, FileShare.None))
                     { JsonSerializer.Serialize(s, doc, Pretty); s.Flush(true); }
                     File.Move(tmp, path, true);
-                    // Drops the cached copy so the next read reparses the replaced file.
-                    Cache.Remove(path);
                 }
                 finally { if (File.Exists(tmp)) File.Delete(tmp); }
             }
-            finally { if (entered) mutex.ReleaseMutex(); }
+            // Drops the cached copy, which the action may have edited, even when the write failed,
+            // so the next read reparses the file on disk.
+            finally { Cache.Remove(path); if (entered) mutex.ReleaseMutex(); }
         }
     }
 

@@ -75,4 +75,20 @@ public class PromptCollectionTests
         Assert.True(File.Exists(PromptInfo.Companion(unrelated)));
         Assert.Equal("{\"unrelated\":true}", File.ReadAllText(PromptCollection.FileFor(unrelated)));
     }
+
+    [Fact]
+    public void FailedLedgerWriteLeavesNoUnsavedEditToRead()
+    {
+        var dir = Fixtures.Folder();
+        var a = Fixtures.Png(Path.Combine(dir, "a.png"), false);
+        var b = Fixtures.Png(Path.Combine(dir, "b.png"), false);
+        PromptCollection.Put(a, Row("a.png"));
+        // b's old JSON repeats a key, so reading it throws after a's row was edited in the batch.
+        File.WriteAllText(PromptInfo.Companion(b), "{\"Version\":3,\"Version\":3}");
+        var original = PromptInfo.Read(a, false);
+        PromptCollection.Restored Restored(string image) { var f = new FileInfo(image); return new(image, f.LastWriteTimeUtc.Ticks, f.Length, original, "Y2lwaGVy", "never saved"); }
+
+        Assert.ThrowsAny<Exception>(() => PromptCollection.SaveRestoredBatch([Restored(a), Restored(b)]));
+        Assert.Equal("fixture restored", PromptCollection.Read(a)!["Positive"]!.GetValue<string>());
+    }
 }

@@ -37,5 +37,7 @@ public class RestoreTests
         var tampered = Convert.FromBase64String(cipher);
         tampered[13] ^= 1;
         Assert.Throws<CryptographicException>(() => LocalPromptRestore.Decode(Convert.ToBase64String(tampered), key));
+        // The URL-safe alphabet, which PromptRestore.Cipher also takes, decodes to the same text.
+        Assert.Equal(clear, LocalPromptRestore.Decode(cipher.Replace('+', '-').Replace('/', '_'), key));
     }
 }
