@@ -4,7 +4,7 @@
  * 127.0.0.1 at ports.stage and serves one mailbox at extensions/{id}/data for every enabled
  * extension id: GET answers {"items":[{"dir","body"}…]} in arrival order, and POST appends one
  * {"dir","body"} message. Both need "Authorization: Bearer <token>" (else 401) and a known id
- * (else 404). For the self-checks that drive it (MuseFixture in src/Shelf.8.cs) it also takes
+ * (else 404). For the self-checks that drive it (MuseFixture in src/Shelf.OpenAndBatch.cs) it also takes
  * POST fixture with the same envelope to queue a request without the token, answers
  * GET fixture/{request_id} with the body of the newest reply to that request (404 when none),
  * and fails the first reply to request id "convert" with 503.
