@@ -41,39 +41,35 @@ sealed partial class Shelf : Window
             public CheckBox loop;
             public CheckBox shuffle;
             public SlideState state;
-            public SlideBar()
-            {
-            }
             /// <summary>
             /// Every toolbar control gets the same margin and vertical centering, and buttons also
             /// get extra inner padding, so buttons and check boxes line up in one row.
             /// </summary>
             internal void AddControl(Control c)
             {
-                c.Margin = new Thickness(3.0, 2.0, 3.0, 2.0);
+                c.Margin = new Thickness(3, 2, 3, 2);
                 c.VerticalAlignment = VerticalAlignment.Center;
-                WpfButton button = c as WpfButton;
-                if (button != null)
+                if (c is WpfButton button)
                 {
-                    button.Padding = new Thickness(8.0, 4.0, 8.0, 4.0);
+                    button.Padding = new Thickness(8, 4, 8, 4);
                 }
-                this.controls.Children.Add(c);
+                controls.Children.Add(c);
             }
-            internal void LoopChanged(object? b, RoutedEventArgs c)
+            internal void LoopChanged(object? sender, RoutedEventArgs e)
             {
                 // IsChecked is a nullable bool, and GetValueOrDefault treats the indeterminate
                 // null state as false, so only a real tick turns looping on.
-                this.state.shelf.slideLoop = this.loop.IsChecked.GetValueOrDefault();
-                this.state.slide.RestartTimer();
+                state.shelf.slideLoop = loop.IsChecked.GetValueOrDefault();
+                state.slide.RestartTimer();
             }
-            internal void ShuffleChanged(object? b, RoutedEventArgs c)
+            internal void ShuffleChanged(object? sender, RoutedEventArgs e)
             {
-                this.state.shelf.slideRandom = this.shuffle.IsChecked.GetValueOrDefault();
+                state.shelf.slideRandom = shuffle.IsChecked.GetValueOrDefault();
                 // The play order is reset from the item now showing, using the new shuffle flag.
                 // After that the info line is repainted and the timer restarted.
-                this.state.order.Reset(this.state.order.Current, this.state.shelf.slideRandom);
-                this.state.slide.PaintInfo("");
-                this.state.slide.RestartTimer();
+                state.order.Reset(state.order.Current, state.shelf.slideRandom);
+                state.slide.PaintInfo("");
+                state.slide.RestartTimer();
             }
         }
         /// <summary>
@@ -87,9 +83,6 @@ sealed partial class Shelf : Window
             public string first;
             public string second;
             public string wrapped;
-            public SlideProbe()
-            {
-            }
             /// <summary>
             /// The condition is polled every 25 ms until it holds or the deadline passes. For
             /// example, with a deadline two seconds away that is about 80 checks. The condition is
@@ -98,33 +91,33 @@ sealed partial class Shelf : Window
             /// </summary>
             internal async Task WaitFor(Func<bool> match)
             {
-                while (!match() && DateTime.UtcNow < this.deadline)
+                while (!match() && DateTime.UtcNow < deadline)
                 {
                     await Task.Delay(25);
                 }
                 if (!match())
                 {
-                    throw new Exception("slide playback timed out: " + this.slide.info.Text);
+                    throw new Exception("slide playback timed out: " + slide.info.Text);
                 }
             }
             internal bool OnFirst()
             {
                 // The current item is matched by file name only, not full path, and only once
                 // loading has finished and a picture is actually shown.
-                return !this.slide.loading && this.slide.picture.Source != null && Path.GetFileName(this.slide.order.Current) == this.first;
+                return !slide.loading && slide.picture.Source != null && Path.GetFileName(slide.order.Current) == first;
             }
             internal bool OnSecond()
             {
-                return !this.slide.loading && this.slide.picture.Source != null && Path.GetFileName(this.slide.order.Current) == this.second;
+                return !slide.loading && slide.picture.Source != null && Path.GetFileName(slide.order.Current) == second;
             }
             internal bool Idle()
             {
                 // Idle means neither loading nor playing, whatever picture is on screen.
-                return !this.slide.loading && !this.slide.playing;
+                return !slide.loading && !slide.playing;
             }
             internal bool OnWrapped()
             {
-                return !this.slide.loading && this.slide.picture.Source != null && Path.GetFileName(this.slide.order.Current) == this.wrapped;
+                return !slide.loading && slide.picture.Source != null && Path.GetFileName(slide.order.Current) == wrapped;
             }
         }
     }
@@ -139,16 +132,13 @@ sealed partial class Shelf : Window
         public Entry selected;
         public string dir;
         public PresentationSource source;
-        public SelfCheck()
-        {
-        }
         /// <summary>
         /// Uses plain string equality, so the match is case-sensitive and the two paths must be
         /// spelled exactly alike.
         /// </summary>
         internal bool MatchesPath(Entry x)
         {
-            return x.Path == this.path;
+            return x.Path == path;
         }
         /// <summary>
         /// An entry with no record in prompts gives false. An entry with a record counts when any
@@ -156,51 +146,38 @@ sealed partial class Shelf : Window
         /// </summary>
         internal bool HasTestPrompt(Entry x)
         {
-            PromptInfo info;
-            bool flag = this.shelf.prompts.TryGetValue(x, out info);
-            return flag && info.Prompts.Any<string>(delegate(string y)
-            {
-                return y.Contains("test", StringComparison.OrdinalIgnoreCase);
-            });
+            return shelf.prompts.TryGetValue(x, out var info)
+                && info.Prompts.Any(y => y.Contains("test", StringComparison.OrdinalIgnoreCase));
         }
         internal void CheckThumbnailSwitch(double w, double h)
         {
             // Forces a layout pass first so the thumbnail sizes read below reflect the switch that
             // was just made.
-            this.shelf.UpdateLayout();
+            shelf.UpdateLayout();
             // Both thumbnails must match w and h exactly, the selection must have stayed on other,
             // selected must still be marked, and the preview must still have an image.
-            bool flag = this.pngThumb.Width != w || this.pngThumb.Height != h || this.webThumb.Width != w || this.webThumb.Height != h || !object.Equals(this.shelf.Selected, this.other) || !this.shelf.marks.Contains(this.selected) || this.shelf.image.Source == null;
-            if (flag)
+            if (pngThumb.Width != w || pngThumb.Height != h || webThumb.Width != w || webThumb.Height != h || !object.Equals(shelf.Selected, other) || !shelf.marks.Contains(selected) || shelf.image.Source == null)
             {
                 throw new Exception("thumbnail size switch must preserve marks, selected row and preview");
             }
         }
         internal void CheckFolderTotals()
         {
-            ValueTuple<TextBlock, string>[] array = new ValueTuple<TextBlock, string>[]
+            foreach (var (label, pattern) in new[] { (shelf.pngTotal, "*.png"), (shelf.webpTotal, "*.webp") })
             {
-                new ValueTuple<TextBlock, string>(this.shelf.pngTotal, "*.png"),
-                new ValueTuple<TextBlock, string>(this.shelf.webpTotal, "*.webp")
-            };
-            foreach (ValueTuple<TextBlock, string> valueTuple in array)
-            {
-                TextBlock item = valueTuple.Item1;
-                string item2 = valueTuple.Item2;
                 // Sums the byte lengths of the files directly in dir that match the pattern,
                 // without subfolders.
-                long num = new DirectoryInfo(this.dir).EnumerateFiles(item2).Sum((FileInfo fileInfo) => (long)fileInfo.Length);
+                long bytes = new DirectoryInfo(dir).EnumerateFiles(pattern).Sum(file => file.Length);
                 // Sizes use decimal megabytes (10^6 bytes). For example, 5,000 bytes gives "<0.01
                 // MB", 2,500,000 bytes gives "2.50 MB", and 0 bytes gives "0.00 MB" because the
                 // small-size branch needs a positive total.
-                string expectedText = ((num > 0L && num < 10000L) ? "合計 <0.01 MB" : string.Format("合計 {0:N2} MB", (decimal)num / 1000000m));
-                string expectedToolTip = string.Format("フォルダ直下の全画像（絞り込み前）：{0:N0} バイト", num);
+                string expectedText = bytes > 0 && bytes < 10000 ? "合計 <0.01 MB" : string.Format("合計 {0:N2} MB", bytes / 1000000m);
+                string expectedToolTip = string.Format("フォルダ直下の全画像（絞り込み前）：{0:N0} バイト", bytes);
                 // The ToolTip is compared with object.Equals, so it must be a string with exactly
                 // the expected text.
-                bool flag2 = item.Text != expectedText || !object.Equals(item.ToolTip, expectedToolTip);
-                if (flag2)
+                if (label.Text != expectedText || !Equals(label.ToolTip, expectedToolTip))
                 {
-                    throw new Exception("folder size did not match " + item2);
+                    throw new Exception("folder size did not match " + pattern);
                 }
             }
         }
@@ -209,11 +186,10 @@ sealed partial class Shelf : Window
             // Builds a synthetic key press on the primary keyboard with the stored presentation
             // source, which must be set first. Raising it as PreviewKeyDown on the window runs the
             // same preview key handlers a real press would.
-            KeyEventArgs keyEventArgs = new KeyEventArgs(Keyboard.PrimaryDevice, this.source, Environment.TickCount, k)
+            shelf.RaiseEvent(new KeyEventArgs(Keyboard.PrimaryDevice, source, Environment.TickCount, k)
             {
                 RoutedEvent = Keyboard.PreviewKeyDownEvent
-            };
-            this.shelf.RaiseEvent(keyEventArgs);
+            });
         }
     }
     sealed class MainHandlers
@@ -221,81 +197,74 @@ sealed partial class Shelf : Window
         public Shelf shelf;
         public bool ruleOk;
         public Grid pane;
-        public Shelf.StartupArgs startup;
-        public MainHandlers()
-        {
-        }
-        internal void BrowseFolder(object b, RoutedEventArgs c)
+        public StartupArgs startup;
+        internal void BrowseFolder(object sender, RoutedEventArgs e)
         {
             // The dialog starts in the current folder when one is open. Cancelling it (false or
             // null) leaves the folder unchanged.
-            OpenFolderDialog openFolderDialog = new OpenFolderDialog();
-            bool flag = this.shelf.path != null;
-            if (flag)
+            OpenFolderDialog dialog = new OpenFolderDialog();
+            if (shelf.path != null)
             {
-                openFolderDialog.InitialDirectory = this.shelf.path;
+                dialog.InitialDirectory = shelf.path;
             }
-            bool valueOrDefault = openFolderDialog.ShowDialog(this.shelf).GetValueOrDefault();
-            if (valueOrDefault)
+            if (dialog.ShowDialog(shelf) == true)
             {
-                this.shelf.SetFolder(openFolderDialog.FolderName, true);
+                shelf.SetFolder(dialog.FolderName, true);
             }
         }
-        internal void ThumbsChecked(object b, RoutedEventArgs c)
+        internal void ThumbsChecked(object sender, RoutedEventArgs e)
         {
-            this.ApplyThumbnailWidth();
+            ApplyThumbnailWidth();
         }
-        internal void ThumbsUnchecked(object b, RoutedEventArgs c)
+        internal void ThumbsUnchecked(object sender, RoutedEventArgs e)
         {
-            this.ApplyThumbnailWidth();
+            ApplyThumbnailWidth();
         }
-        internal void SaveThumbnailPref(object b, RoutedEventArgs c)
+        internal void SaveThumbnailPref(object sender, RoutedEventArgs e)
         {
             // In isolated mode nothing is written. Otherwise the preference is stored as "1" or
             // "0".
-            bool isolated = this.startup.isolated;
-            if (!isolated)
+            if (!startup.isolated)
             {
                 try
                 {
                     Directory.CreateDirectory(Path.GetDirectoryName(Shelf.ThumbnailPref));
-                    File.WriteAllText(Shelf.ThumbnailPref, this.shelf.largeThumbs.IsChecked.GetValueOrDefault() ? "1" : "0");
+                    File.WriteAllText(Shelf.ThumbnailPref, shelf.largeThumbs.IsChecked.GetValueOrDefault() ? "1" : "0");
                 }
                 catch (Exception error) when (error is IOException || error is UnauthorizedAccessException)
                 {
                     // Only I/O and access errors are turned into a status message, and any other
                     // exception passes on.
-                    this.shelf.status.Text = "サムネイルの表示設定を保存できませんでした。";
+                    shelf.status.Text = "サムネイルの表示設定を保存できませんでした。";
                 }
             }
         }
-        internal void PreviewWheel(object b, MouseWheelEventArgs e)
+        internal void PreviewWheel(object sender, MouseWheelEventArgs e)
         {
-            this.shelf.PreviewWheel(e);
+            shelf.PreviewWheel(e);
         }
-        internal void PreviewClick(object b, MouseButtonEventArgs e)
+        internal void PreviewClick(object sender, MouseButtonEventArgs e)
         {
             // A single click does nothing; only a double click opens the full view.
-            bool flag = e.ClickCount == 2;
-            if (flag)
+            if (e.ClickCount == 2)
             {
-                this.shelf.Full();
+                shelf.Full();
             }
         }
-        internal async void ConvertClick(object b, RoutedEventArgs c)
+        internal async void ConvertClick(object sender, RoutedEventArgs e)
         {
-            await this.shelf.ConvertOne(true);
+            await shelf.ConvertOne(true);
         }
-        internal async void RemoveMarkedClick(object b, RoutedEventArgs c)
+        internal async void RemoveMarkedClick(object sender, RoutedEventArgs e)
         {
-            await this.shelf.RemoveMarked(true);
+            await shelf.RemoveMarked(true);
         }
-        internal void QualityChanged(object b, RoutedPropertyChangedEventArgs<double> c)
+        internal void QualityChanged(object sender, RoutedPropertyChangedEventArgs<double> e)
         {
             // The slider value is cut toward zero, so 79.9 shows as 79.
-            this.shelf.qLabel.Text = "WebP 品質 " + ((int)this.shelf.quality.Value).ToString();
+            shelf.qLabel.Text = "WebP 品質 " + (int)shelf.quality.Value;
         }
-        internal void PreviewKeys(object? b, KeyEventArgs e)
+        internal void PreviewKeys(object? sender, KeyEventArgs e)
         {
             IInputElement focusedElement = Keyboard.FocusedElement;
             // Keys are left alone while a text box or slider has focus, so typing and slider arrow
@@ -309,78 +278,60 @@ sealed partial class Shelf : Window
                     // holding Z doesn't flip the mark over and over.
                     if (!e.IsRepeat)
                     {
-                        this.shelf.ToggleSelectedMark();
+                        shelf.ToggleSelectedMark();
                     }
                 }
-                else
+                else if (e.Key == Key.Delete)
                 {
-                    bool flag = e.Key == Key.Delete;
-                    if (flag)
+                    e.Handled = true;
+                    if (!e.IsRepeat)
                     {
-                        e.Handled = true; 
-                        if (!e.IsRepeat)
-                        {
-                          // The removal task isn't awaited, so the key handler returns at once.
-                          _ = this.shelf.RemoveSelected();
-                        }
+                        // The removal task isn't awaited, so the key handler returns at once.
+                        _ = shelf.RemoveSelected();
                     }
-                    else
-                    {
-                        bool flag2 = e.Key == Key.Left || e.Key == Key.Right;
-                        if (flag2)
-                        {
-                            // Left switches to the png list and Right to the webp list.
-                            this.shelf.SwitchList((e.Key == Key.Left) ? this.shelf.png : this.shelf.webp);
-                            e.Handled = true;
-                        }
-                        else
-                        {
-                            bool flag3 = e.Key == Key.Up || e.Key == Key.Down;
-                            if (flag3)
-                            {
-                                this.shelf.Step((e.Key == Key.Up) ? -1 : 1);
-                                e.Handled = true;
-                            }
-                            else
-                            {
-                                // Enter is skipped when a button has focus, so that button keeps
-                                // its own Enter press.
-                                bool flag4 = e.Key == Key.Return && !(Keyboard.FocusedElement is Button);
-                                if (flag4)
-                                {
-                                    this.shelf.Full();
-                                    e.Handled = true;
-                                }
-                            }
-                        }
-                    }
+                }
+                else if (e.Key == Key.Left || e.Key == Key.Right)
+                {
+                    // Left switches to the png list and Right to the webp list.
+                    shelf.SwitchList((e.Key == Key.Left) ? shelf.png : shelf.webp);
+                    e.Handled = true;
+                }
+                else if (e.Key == Key.Up || e.Key == Key.Down)
+                {
+                    shelf.Step((e.Key == Key.Up) ? -1 : 1);
+                    e.Handled = true;
+                }
+                // Enter is skipped when a button has focus, so that button keeps
+                // its own Enter press.
+                else if (e.Key == Key.Return && !(Keyboard.FocusedElement is Button))
+                {
+                    shelf.Full();
+                    e.Handled = true;
                 }
             }
         }
-        internal void TimerTick(object? b, EventArgs c)
+        internal void TimerTick(object? sender, EventArgs e)
         {
             // The timer is stopped on its first tick, so each start gives at most one refresh.
             // While busy, the tick does nothing.
-            this.shelf.timer.Stop();
-            bool flag = !this.shelf.busy;
-            if (flag)
+            shelf.timer.Stop();
+            if (!shelf.busy)
             {
-                this.shelf.Refresh(null);
+                shelf.Refresh(null);
             }
         }
-        internal void WindowClosed(object b, EventArgs c)
+        internal void WindowClosed(object sender, EventArgs e)
         {
             // watch may be null, so it is disposed only when present.
-            this.shelf.watch?.Dispose();
-            this.shelf.timer.Stop();
+            shelf.watch?.Dispose();
+            shelf.timer.Stop();
         }
-        internal void WindowLoaded(object b, RoutedEventArgs c)
+        internal void WindowLoaded(object sender, RoutedEventArgs e)
         {
             // In isolated mode no folder is opened and no saved state is read.
-            bool isolated = this.startup.isolated;
-            if (isolated)
+            if (startup.isolated)
             {
-                this.shelf.UpdateButtons();
+                shelf.UpdateButtons();
             }
             else
             {
@@ -390,65 +341,52 @@ sealed partial class Shelf : Window
                     // and an existing directory is opened. A path that matches neither only sets a
                     // status message. With no path at all, the saved last folder opens if it still
                     // exists.
-                    bool flag = this.startup.activate != null && File.Exists(this.startup.activate);
-                    if (flag)
+                    if (startup.startPath != null && File.Exists(startup.startPath))
                     {
                         // SelectPath gets the full path and is assigned before SetFolder runs, so
                         // it is already in place while the folder loads.
-                        this.shelf.SelectPath = Path.GetFullPath(this.startup.activate);
-                        this.shelf.SetFolder(Path.GetDirectoryName(this.shelf.SelectPath), true);
+                        shelf.SelectPath = Path.GetFullPath(startup.startPath);
+                        shelf.SetFolder(Path.GetDirectoryName(shelf.SelectPath), true);
                     }
-                    else
+                    else if (startup.startPath != null && Directory.Exists(startup.startPath))
                     {
-                        bool flag2 = this.startup.activate != null && Directory.Exists(this.startup.activate);
-                        if (flag2)
-                        {
-                            this.shelf.SetFolder(Path.GetFullPath(this.startup.activate), true);
-                        }
-                        else
-                        {
-                            bool flag3 = this.startup.activate != null;
-                            if (flag3)
-                            {
-                                this.shelf.status.Text = "指定された画像・フォルダが見つかりません。";
-                            }
-                            else
-                            {
-                                bool flag4 = File.Exists(Shelf.Pref) && Directory.Exists(File.ReadAllText(Shelf.Pref));
-                                if (flag4)
-                                {
-                                    this.shelf.SetFolder(File.ReadAllText(Shelf.Pref), true);
-                                }
-                            }
-                        }
+                        shelf.SetFolder(Path.GetFullPath(startup.startPath), true);
+                    }
+                    else if (startup.startPath != null)
+                    {
+                        shelf.status.Text = "指定された画像・フォルダが見つかりません。";
+                    }
+                    else if (File.Exists(Shelf.Pref) && Directory.Exists(File.ReadAllText(Shelf.Pref)))
+                    {
+                        shelf.SetFolder(File.ReadAllText(Shelf.Pref), true);
                     }
                 }
                 catch (Exception ex)
                 {
                     // Any failure while opening the folder only shows its message, and loading
                     // goes on to the checks below.
-                    this.shelf.status.Text = ex.Message;
+                    shelf.status.Text = ex.Message;
                 }
                 // This message replaces any earlier status, including a failure message set just
                 // above.
-                if (!this.ruleOk)
+                if (!ruleOk)
                 {
-                    this.shelf.status.Text = "暗号化プロンプト設定を読めませんでした。設定を開いて入力し直してください。";
+                    shelf.status.Text = "暗号化プロンプト設定を読めませんでした。設定を開いて入力し直してください。";
                 }
                 // Buttons are refreshed on every load path, whether or not a folder was opened.
-                this.shelf.UpdateButtons();
+                shelf.UpdateButtons();
             }
         }
         internal void ApplyThumbnailWidth()
         {
             // Columns 0 and 2 always share one star width, 1.25 when large thumbnails are on and 1
             // otherwise, so both lists grow or shrink together.
-            GridLength gridLength = new GridLength(this.shelf.largeThumbs.IsChecked.GetValueOrDefault() ? 1.25 : 1.0, GridUnitType.Star);
-            this.pane.ColumnDefinitions[0].Width = gridLength;
-            this.pane.ColumnDefinitions[2].Width = gridLength;
+            GridLength gridLength = new GridLength(shelf.largeThumbs.IsChecked.GetValueOrDefault() ? 1.25 : 1.0, GridUnitType.Star);
+            pane.ColumnDefinitions[0].Width = gridLength;
+            pane.ColumnDefinitions[2].Width = gridLength;
         }
     }
-    sealed class Lambdas
+    sealed class LiveState
     {
         /// <summary>
         /// Reads the modifier keys held down at the moment of the call, not when any event was
@@ -467,29 +405,27 @@ sealed partial class Shelf : Window
     {
         public Shelf shelf;
         public bool isolated;
-        public string? activate;
-        public StartupArgs() { }
-        internal void SlideShowClick(object b, System.Windows.RoutedEventArgs c)
+        public string? startPath;
+        internal void SlideShowClick(object sender, RoutedEventArgs e)
         {
-            this.shelf.OpenSlideShow();
+            shelf.OpenSlideShow();
         }
-        internal async void EditClick(object? b, RoutedEventArgs c)
+        internal async void EditClick(object? sender, RoutedEventArgs e)
         {
             // Does nothing while the shelf is busy or when no row is selected.
-            bool flag = this.shelf.busy;
-            if (flag)
+            if (shelf.busy)
             {
                 return;
             }
-            Entry selected = this.shelf.Selected;
+            Entry selected = shelf.Selected;
             if (selected != null)
             {
-                await EditorWindow.Show(this.shelf, selected.Path);
+                await EditorWindow.Show(shelf, selected.Path);
             }
         }
-        internal async void PasteClick(object? b, RoutedEventArgs c)
+        internal async void PasteClick(object? sender, RoutedEventArgs e)
         {
-            await this.shelf.PasteClipboardImage(true, null);
+            await shelf.PasteClipboardImage(true, null);
         }
     }
 }
