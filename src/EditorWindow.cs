@@ -494,7 +494,7 @@ sealed class EditorWindow : Window
         editor.Show();
         try
         {
-        Button textButton = ((WrapPanel)((DockPanel)editor.Content).Children.OfType<WrapPanel>().First()).Children
+        Button textButton = ((DockPanel)editor.Content).Children.OfType<WrapPanel>().First().Children
             .OfType<Button>().Single(b => Equals(b.Content, "文字入れ…"));
         bool dispatched = false;
         // OperationCompleted fires for every dispatcher operation while the modal dialog's loop

@@ -517,7 +517,7 @@ internal sealed partial class Shelf : Window
         if (delta == 0) return false;
         int direction = Math.Sign(delta);
         long now = Environment.TickCount64;
-        if (wheel.TryGetValue(target, out var last) && last.Item2 == direction && now - last.Item1 < interval) return false;
+        if (wheel.TryGetValue(target, out var last) && last.Step == direction && now - last.When < interval) return false;
         wheel[target] = (now, direction);
         return true;
     }

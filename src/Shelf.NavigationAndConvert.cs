@@ -51,7 +51,7 @@ internal sealed partial class Shelf : Window
         png.SelectedIndex=0; png.ScrollIntoView(png.SelectedItem); await Task.Delay(220); var marked=Selected;
         // ContainerFromItem finds a container only for a realized row, which is why the row is
         // scrolled into view and the code waits first.
-        var box=Descendant(png.ItemContainerGenerator.ContainerFromItem(marked))??throw new Exception("mark control"); var panel=(DockPanel)(((Grid)Content).Children.OfType<DockPanel>().First());
+        var box=Descendant(png.ItemContainerGenerator.ContainerFromItem(marked))??throw new Exception("mark control"); var panel=((Grid)Content).Children.OfType<DockPanel>().First();
         if(Grid.GetRow(panel)!=0||!panel.Children.Contains(editImage)||!panel.Children.Contains(pasteImage)) throw new Exception("image actions are not in the main header");
         if(!editImage.IsEnabled||!pasteImage.IsEnabled) throw new Exception("header actions not enabled for selected image");
         // ClipboardImage is swapped for stubs and restored in finally, so the real clipboard is
@@ -107,25 +107,25 @@ internal sealed partial class Shelf : Window
         searchBox.Clear();
         // Yielding at ApplicationIdle lets the lists rebuild and regenerate their row containers
         // before VisibleBox looks up a check box.
-        await base.Dispatcher.InvokeAsync(() => { }, System.Windows.Threading.DispatcherPriority.ApplicationIdle);
+        await Dispatcher.InvokeAsync(() => { }, System.Windows.Threading.DispatcherPriority.ApplicationIdle);
         var visibleWebMark=VisibleBox(webp,webRow);
-        await base.Dispatcher.InvokeAsync(() => { }, System.Windows.Threading.DispatcherPriority.ApplicationIdle);
+        await Dispatcher.InvokeAsync(() => { }, System.Windows.Threading.DispatcherPriority.ApplicationIdle);
         if(!visibleWebMark.IsChecked.GetValueOrDefault()) throw new Exception("checked row control not initialized");
         Toggle(visibleWebMark);
-        await base.Dispatcher.InvokeAsync(() => { }, System.Windows.Threading.DispatcherPriority.ApplicationIdle);
+        await Dispatcher.InvokeAsync(() => { }, System.Windows.Threading.DispatcherPriority.ApplicationIdle);
         // Under the checked-only filter, unticking must hide the row at once, leaving WebP 0, PNG
         // 1 and marks 1.
         if(webp.Items.Count!=0||png.Items.Count!=1||marks.Count!=1) throw new Exception($"unchecking should immediately hide the row: {webp.Items.Count}/{png.Items.Count}/{marks.Count}");
         // Z toggles the mark on the selected row, so the last checked row must disappear and both
         // lists end up empty.
-        png.SelectedItem=other; check.PressKey(Key.Z); await base.Dispatcher.InvokeAsync(() => { }, System.Windows.Threading.DispatcherPriority.ApplicationIdle);
+        png.SelectedItem=other; check.PressKey(Key.Z); await Dispatcher.InvokeAsync(() => { }, System.Windows.Threading.DispatcherPriority.ApplicationIdle);
         if(png.Items.Count+webp.Items.Count!=0||marks.Count!=0) throw new Exception("Z should hide the last checked row");
-        batchPng.RaiseEvent(new RoutedEventArgs(System.Windows.Controls.Primitives.ButtonBase.ClickEvent)); await base.Dispatcher.InvokeAsync(() => { }, System.Windows.Threading.DispatcherPriority.ApplicationIdle);
+        batchPng.RaiseEvent(new RoutedEventArgs(System.Windows.Controls.Primitives.ButtonBase.ClickEvent)); await Dispatcher.InvokeAsync(() => { }, System.Windows.Threading.DispatcherPriority.ApplicationIdle);
         // Ticking all PNGs while the filter is on must bring back all count PNG rows and no WebP
         // rows.
         if(png.Items.Count!=count||webp.Items.Count!=0) throw new Exception("batch should reveal newly checked rows");
         clearPng.RaiseEvent(new RoutedEventArgs(System.Windows.Controls.Primitives.ButtonBase.ClickEvent));
-        await base.Dispatcher.InvokeAsync(() => { }, System.Windows.Threading.DispatcherPriority.ApplicationIdle);
+        await Dispatcher.InvokeAsync(() => { }, System.Windows.Threading.DispatcherPriority.ApplicationIdle);
         if(png.Items.Count!=0||marks.Count!=0) throw new Exception("batch clear should hide rows");
         // Ticking and then unticking other makes it the selected image again without leaving a
         // mark, so the preview has an image for the size checks.
@@ -135,8 +135,8 @@ internal sealed partial class Shelf : Window
         // Each row panel holds exactly one Image next to its check box. The size pairs passed to
         // CheckThumbnailSwitch differ between the normal and large thumbnail settings, and
         // switching back must restore the first pair.
-        var larger=(System.Windows.Controls.Image)((Panel)VisualTreeHelper.GetParent(box)).Children.OfType<System.Windows.Controls.Image>().Single();
-        var smallWeb=(System.Windows.Controls.Image)((Panel)VisualTreeHelper.GetParent(webCheck)).Children.OfType<System.Windows.Controls.Image>().Single();
+        var larger=((Panel)VisualTreeHelper.GetParent(box)).Children.OfType<System.Windows.Controls.Image>().Single();
+        var smallWeb=((Panel)VisualTreeHelper.GetParent(webCheck)).Children.OfType<System.Windows.Controls.Image>().Single();
         check.pngThumb=larger; check.webThumb=smallWeb; check.other=other; check.selected=marked; check.CheckThumbnailSwitch(60,48);
         largeThumbs.IsChecked=true; check.CheckThumbnailSwitch(108,86);
         largeThumbs.IsChecked=false; check.CheckThumbnailSwitch(60,48);
@@ -218,7 +218,7 @@ internal sealed partial class Shelf : Window
         string? next=ReferenceEquals(active,png) ? NextPath(png) : Selected?.Path;
         bool removeOriginal=trash.IsChecked==true; int q=(int)quality.Value;
         // Favourites are never flagged to lose their original, even when trash is checked.
-        var planned=selected.Select(row=>(row,removeOriginal&&!Favorite(row))).ToArray();
+        var planned=selected.Select(row=>(row,recycle:removeOriginal&&!Favorite(row))).ToArray();
         // Only batch conversions ask for confirmation, and only when ask is true.
         if(ask && batch && System.Windows.MessageBox.Show(this,$"チェックしたPNG {selected.Length} 枚をWebPに変換しますか？"+(removeOriginal?"\n変換・確認後、元PNGをごみ箱へ送ります。":""),"一括変換",MessageBoxButton.OKCancel,MessageBoxImage.Question)!=MessageBoxResult.OK) return;
         busy=true; UpdateButtons(); status.Text="WebPに変換中…";
@@ -235,7 +235,7 @@ internal sealed partial class Shelf : Window
                     // The conversion runs off the UI thread. Its second and third results are
                     // added up as the before and after byte totals, and a mark is removed only
                     // when the conversion succeeds.
-                    var r=await Task.Run(()=>Images.Convert(item.row.Path,q,item.Item2)); done++; before+=r.Item2; after+=r.Item3; marks.Remove(item.row);
+                    var r=await Task.Run(()=>Images.Convert(item.row.Path,q,item.recycle)); done++; before+=r.Before; after+=r.After; marks.Remove(item.row);
                 }
                 catch(Exception ex){failed.Add(Path.GetFileName(item.row.Path)+": "+ex.Message);}
             } Refresh(next); ApplyVisibleMarks(); status.Text=failed.Count==0?$"{done} 枚を保存　{before:N0} → {after:N0} B":$"{done} 枚保存 / {failed.Count} 件の問題: "+string.Join("　",failed.Take(3));

@@ -104,8 +104,8 @@ internal sealed partial class Shelf : Window
                 prompts.Clear();
                 Refresh();
             }
-            // Item1 and Item2 are reported as the merged count and the count left unconfirmed.
-            status.Text = $"旧JSON {result.Item1} 件を集約してごみ箱へ。確認できない {result.Item2} 件や、画像に対応しないJSONはそのままです。";
+            // Migrated and Kept are reported as the merged count and the count left unconfirmed.
+            status.Text = $"旧JSON {result.Migrated} 件を集約してごみ箱へ。確認できない {result.Kept} 件や、画像に対応しないJSONはそのままです。";
         }
         catch (Exception)
         {
