@@ -280,7 +280,7 @@ internal sealed partial class Shelf : Window
 
     sealed record Proposal(MuseMailbox.Request Request, string Root, Entry Source, string Target);
     sealed record MuseBatchIssue(string file, string reason);
-    sealed partial record MuseBatchResult(
+    sealed record MuseBatchResult(
         int requested, int succeeded, int failed, int skipped,
         int converted, int originals_recycled,
         long before_bytes, long after_bytes,

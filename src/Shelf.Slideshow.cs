@@ -17,27 +17,6 @@ using System.Windows.Threading;
 
 internal sealed partial class Shelf : Window
 {
-	private sealed partial record MuseBatchResult
-	{
-		/// <summary>
-		/// Hands the values out in this fixed order, so positional deconstruction must list its
-		/// targets the same way.
-		/// </summary>
-		public void Deconstruct(out int requested, out int succeeded, out int failed, out int skipped, out int converted, out int originals_recycled, out long before_bytes, out long after_bytes, out MuseBatchIssue[] issues, out int omitted_issues)
-		{
-			requested = this.requested;
-			succeeded = this.succeeded;
-			failed = this.failed;
-			skipped = this.skipped;
-			converted = this.converted;
-			originals_recycled = this.originals_recycled;
-			before_bytes = this.before_bytes;
-			after_bytes = this.after_bytes;
-			issues = this.issues;
-			omitted_issues = this.omitted_issues;
-		}
-	}
-
 	private sealed record MuseBatchOutcome(string Status, MuseBatchResult Data);
 
 	private sealed record RestoreReport(Entry[] Restored, int Skipped, string[] Errors);
