@@ -523,16 +523,16 @@ sealed class EditorWindow : Window
             throw new InvalidOperationException("Text did not commit");
         byte[] pixels = new byte[320 * 240 * 4];
         textured.CopyPixels(pixels, 320 * 4, 0);
-        bool dark = false, bright = false;
+        bool red = false, green = false;
         for (int i = 0; i < pixels.Length; i += 4)
         {
             // Pixels with alpha under 220, such as antialiased edges, are skipped so blended
             // colors cannot satisfy either check.
             if (pixels[i + 3] < 220) continue;
-            if (pixels[i + 2] > 190 && pixels[i + 1] < 100) dark = true;
-            if (pixels[i + 1] > 190 && pixels[i + 2] < 100) bright = true;
+            if (pixels[i + 2] > 190 && pixels[i + 1] < 100) red = true;
+            if (pixels[i + 1] > 190 && pixels[i + 2] < 100) green = true;
         }
-        if (!dark || !bright) throw new InvalidOperationException("Text or outline not rasterized");
+        if (!red || !green) throw new InvalidOperationException("Text or outline not rasterized");
         byte[] expectedSave = new byte[pixels.Length];
         new FormatConvertedBitmap(textured, PixelFormats.Bgra32, null, 0)
             .CopyPixels(expectedSave, 320 * 4, 0);
@@ -545,9 +545,9 @@ sealed class EditorWindow : Window
             BitmapImage reloaded = Task.Run(() => Images.Preview(path, ext == ".png" ? 0 : 320)).GetAwaiter().GetResult();
             if (reloaded.PixelWidth != 320 || reloaded.PixelHeight != 240)
                 throw new InvalidOperationException("Saved image dimensions changed: " + ext);
-            FormatConvertedBitmap readScore = new(reloaded, PixelFormats.Bgra32, null, 0);
+            FormatConvertedBitmap reloadedBgra = new(reloaded, PixelFormats.Bgra32, null, 0);
             byte[] readback = new byte[pixels.Length];
-            readScore.CopyPixels(readback, 320 * 4, 0);
+            reloadedBgra.CopyPixels(readback, 320 * 4, 0);
             // Alpha bytes must always match within 1, and color bytes only where the pixel is not
             // fully transparent; (i & ~3) + 3 is the alpha index of byte i's pixel, e.g. byte 6
             // maps to 7.

@@ -269,9 +269,9 @@ internal static class PromptCollection
                         ?? ReadLegacy(row.Image)
                         ?? PromptInfo.BuildRecord(row.Image, row.Original.Raw, row.Original.OriginalPrompts, row.Original.Seeds);
                     // 台帳に暗号文を持つのはPNGだけにする。
-                    var is_png = Path.GetExtension(row.Image).Equals(".png", StringComparison.OrdinalIgnoreCase);
+                    var isPng = Path.GetExtension(row.Image).Equals(".png", StringComparison.OrdinalIgnoreCase);
                     // WebP entries get the plaintext and fingerprint but never the ciphertext.
-                    if (is_png) info["ciphertext_b64"] = row.Cipher;
+                    if (isPng) info["ciphertext_b64"] = row.Cipher;
                     info["Positive"] = row.Clear;
                     info["PositiveCipherSha256"] = PromptRestore.Fingerprint(row.Cipher);
                     // A reused existing entry was edited in place, so it is reassigned only when

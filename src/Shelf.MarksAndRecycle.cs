@@ -180,7 +180,7 @@ internal sealed partial class Shelf : Window {
                 if (!file.Exists || file.Length != x.Size || file.LastWriteTimeUtc != x.Date) throw new IOException("ファイルが変わったため対象から外しました。");
                 // A file counts as moved as soon as Recycle returns, so a failure in the later
                 // RecycleLegacy step adds an error for a file that has already gone.
-                var binding = PromptCollection.SaveForRecycle(x.Path); Images.Recycle(x.Path); moved.Add(x); PromptCollection.RecycleLegacy(x.Path, binding);
+                var saved = PromptCollection.SaveForRecycle(x.Path); Images.Recycle(x.Path); moved.Add(x); PromptCollection.RecycleLegacy(x.Path, saved);
             } catch (Exception error) { errors.Add(Path.GetFileName(x.Path) + ": " + error.Message); } });
             foreach (var x in moved) marks.Remove(x);
             // The status line lists at most three of the errors.
@@ -368,7 +368,7 @@ internal sealed partial class Shelf : Window {
     /// <summary>
     /// Every filter control added to the row triggers a full Refresh when it changes.
     /// </summary>
-    void SaveShortcuts(WrapPanel row) {
+    void FilterControls(WrapPanel row) {
         row.Children.Add(new TextBlock { Text = "プロンプト検索", VerticalAlignment = VerticalAlignment.Center, Margin = new Thickness(8, 0, 0, 0) });
         row.Children.Add(searchBox);
         row.Children.Add(onlyFavorites);

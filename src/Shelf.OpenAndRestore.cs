@@ -126,7 +126,7 @@ internal sealed partial class Shelf : Window
     /// An async void handler, so callers cannot await it. Clicks are ignored while the shelf is
     /// busy or another external open is running, and a null pick means the dialog was cancelled.
     /// </summary>
-    private async void OpenImage_Click(object? methodSender, RoutedEventArgs e)
+    private async void OpenImage_Click(object? sender, RoutedEventArgs e)
     {
         if (busy || openingExternalImage) return;
         string? file = (PickImageFileForTest ?? PickExternalImageFile)();

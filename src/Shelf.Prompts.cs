@@ -224,7 +224,7 @@ internal sealed partial class Shelf : Window
 
                 await Task.Run(() =>
                 {
-                    List<PromptCollection.Indexed>? records = [];
+                    List<PromptCollection.Indexed> records = [];
                     foreach (var row in batch)
                     {
                         try
@@ -272,7 +272,7 @@ internal sealed partial class Shelf : Window
             // Restarts when rows are still missing and the queue was replaced during the run.
             // BeginInvoke defers the restart until this run has fully ended.
             if (indexQueue.Length > 0 && indexQueue.Any(r => !prompts.ContainsKey(r))
-                && !string.Equals(indexFolder, null, StringComparison.OrdinalIgnoreCase)
+                && indexFolder != null
                 && snapshotAtEnd != indexQueue)
                 Dispatcher.BeginInvoke(() => QueuePromptIndex(indexQueue));
         }
@@ -298,14 +298,14 @@ internal sealed partial class Shelf : Window
         public bool shortened;
     }
 
-    static object Payload(ref PayloadState b)
+    static object Payload(ref PayloadState state)
     {
         return new
         {
-            prompt = b.prompts.ToArray(),
-            seeds = b.seeds,
-            has_workflow = b.meta?.Workflow ?? false,
-            truncated = b.shortened,
+            prompt = state.prompts.ToArray(),
+            seeds = state.seeds,
+            has_workflow = state.meta?.Workflow ?? false,
+            truncated = state.shortened,
         };
     }
 
@@ -352,17 +352,17 @@ internal sealed partial class Shelf : Window
     /// Writes the named file into the folder, over one already there, then refreshes the lists and
     /// selects it.
     /// </summary>
-    void Create(string leaf, ref FolderState b)
+    void Create(string leaf, ref FolderState folder)
     {
-        File.WriteAllText(Path.Combine(b.dir, leaf), leaf);
+        File.WriteAllText(Path.Combine(folder.dir, leaf), leaf);
         Refresh();
-        Select(leaf, ref b);
+        Select(leaf, ref folder);
     }
 
-    bool Exists(string leaf, ref FolderState b) => File.Exists(Path.Combine(b.dir, leaf));
+    bool Exists(string leaf, ref FolderState folder) => File.Exists(Path.Combine(folder.dir, leaf));
 
     /// <summary>
     /// Single throws unless exactly one row has this file name.
     /// </summary>
-    void Select(string leaf, ref FolderState b) => png.SelectedItem = allRows.Single(x => Path.GetFileName(x.Path) == leaf);
+    void Select(string leaf, ref FolderState folder) => png.SelectedItem = allRows.Single(x => Path.GetFileName(x.Path) == leaf);
 }

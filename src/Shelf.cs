@@ -203,8 +203,8 @@ sealed partial class Shelf:Window{
         if(museConfig!=null&&IO.File.Exists(museConfig))return true;
         try{if(IO.File.Exists(StoredMusePath)){var saved=IO.File.ReadAllText(StoredMusePath);if(IO.File.Exists(saved)){museConfig=saved;return true;}}}catch(IO.IOException){}
         var env=Environment.GetEnvironmentVariable("UCHINOKO_HOME");
-        var fixed_=IO.Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),"UchinokoMuseWindows-NativeFx48AstraR5");
-        var known=new[]{env,fixed_}.Where(x=>!string.IsNullOrWhiteSpace(x)).Select(x=>IO.Path.Combine(x,"config.json")).FirstOrDefault(IO.File.Exists);
+        var defaultHome=IO.Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),"UchinokoMuseWindows-NativeFx48AstraR5");
+        var known=new[]{env,defaultHome}.Where(x=>!string.IsNullOrWhiteSpace(x)).Select(x=>IO.Path.Combine(x,"config.json")).FirstOrDefault(IO.File.Exists);
         var dialog=new Microsoft.Win32.OpenFileDialog{Title="ミューズの config.json を選択",Filter="ミューズ設定 (config.json)|config.json",FileName="config.json"};if(known!=null)dialog.InitialDirectory=IO.Path.GetDirectoryName(known);
         if(dialog.ShowDialog(this)!=true)return false;
         museConfig=dialog.FileName;
@@ -234,14 +234,14 @@ sealed partial class Shelf:Window{
     /// or dropped if none does, and later prompts are left out. A high surrogate at the cut point
     /// shortens the prefix by one, so 1200 becomes 1199 and the pair is not split.
     /// </summary>
-    static object PromptPayload(MuseMailbox.Request req,PromptInfo meta){var b=new PayloadState{seeds=meta?.Seeds??Array.Empty<string>(),prompts=new List<string>(),meta=meta};var prompts=b.prompts;
-        foreach(var prompt in meta?.OriginalPrompts??Array.Empty<string>()){prompts.Add(prompt);if(MuseMailbox.FitsReply(req,"opened",Payload(ref b)))continue;
-            b.shortened=true;prompts.RemoveAt(prompts.Count-1);
+    static object PromptPayload(MuseMailbox.Request req,PromptInfo meta){var state=new PayloadState{seeds=meta?.Seeds??Array.Empty<string>(),prompts=new List<string>(),meta=meta};var prompts=state.prompts;
+        foreach(var prompt in meta?.OriginalPrompts??Array.Empty<string>()){prompts.Add(prompt);if(MuseMailbox.FitsReply(req,"opened",Payload(ref state)))continue;
+            state.shortened=true;prompts.RemoveAt(prompts.Count-1);
             for(int length=Math.Min(prompt.Length,1200);length>0;length/=2){if(char.IsHighSurrogate(prompt[length-1]))length--;if(length==0)break;
-                prompts.Add(prompt.Substring(0,length));if(MuseMailbox.FitsReply(req,"opened",Payload(ref b)))break;prompts.RemoveAt(prompts.Count-1);} break;}
+                prompts.Add(prompt.Substring(0,length));if(MuseMailbox.FitsReply(req,"opened",Payload(ref state)))break;prompts.RemoveAt(prompts.Count-1);} break;}
         // Payload reads the current prompts list, so each FitsReply call measures the reply as it
         // would be sent at that moment.
-        return Payload(ref b);}
+        return Payload(ref state);}
     /// <summary>
     /// Checks run in order: replay a stored outcome, then check the name and root, existence, that
     /// the file is not a link, and favourite status. Marking needs no epoch check. Types other than
